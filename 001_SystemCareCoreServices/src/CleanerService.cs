@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Serilog;
-using SystemCare.Core.Engine;
 using SystemCare.Core.Helpers;
 
 namespace SystemCare.Core.Services;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using Serilog;
 using SystemCare.Core.Helpers;
-using SystemCare.Core.Models;
 
 namespace SystemCare.Core.Services
 {
