@@ -1,0 +1,39 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+// The services share process-wide state (the user's folders, the in-memory registry), so the
+// tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SystemCare.Tests;
+
+/// <summary>
+/// Points the user's folders (local and roaming application data, temp) at a folder of the tests'
+/// own before any service reads them, so no test touches the real ones.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static string Root { get; private set; } = string.Empty;
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Root = Directory.CreateTempSubdirectory("systemcare-tests-").FullName;
+        Set("XDG_DATA_HOME", "local");
+        Set("XDG_CONFIG_HOME", "roaming");
+        Set("TMPDIR", "temp");
+    }
+
+    /// <summary>
+    /// A new empty folder under the tests' own root.
+    /// </summary>
+    public static string NewFolder(string name)
+    {
+        return Directory.CreateDirectory(Path.Combine(Root, "work", $"{name}-{Guid.NewGuid():N}")).FullName;
+    }
+
+    private static void Set(string variable, string folder)
+    {
+        Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(Root, folder)).FullName);
+    }
+}
