@@ -434,7 +434,7 @@ public class SystemCleanerService : ISystemCleanerService
         var items = new List<CleanerItem>();
         var thumbCachePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            @"Microsoft\Windows\Explorer");
+            "Microsoft", "Windows", "Explorer");
 
         if (Directory.Exists(thumbCachePath))
         {
@@ -513,7 +513,7 @@ public class SystemCleanerService : ISystemCleanerService
     private async Task<List<CleanerItem>> ScanChromeAsync(CleanerScanOptions options, CancellationToken ct)
     {
         var items = new List<CleanerItem>();
-        var chromePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome\User Data");
+        var chromePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Google", "Chrome", "User Data");
 
         if (!Directory.Exists(chromePath)) return items;
 
@@ -521,7 +521,7 @@ public class SystemCleanerService : ISystemCleanerService
         {
             // Only the Default profile is checked. Each existing cache folder becomes its own
             // item.
-            var cacheFolders = new[] { "Default\\Cache", "Default\\Code Cache", "Default\\GPUCache" };
+            var cacheFolders = new[] { Path.Combine("Default", "Cache"), Path.Combine("Default", "Code Cache"), Path.Combine("Default", "GPUCache") };
             foreach (var cache in cacheFolders)
             {
                 var fullPath = Path.Combine(chromePath, cache);
@@ -550,13 +550,13 @@ public class SystemCleanerService : ISystemCleanerService
     private async Task<List<CleanerItem>> ScanEdgeAsync(CleanerScanOptions options, CancellationToken ct)
     {
         var items = new List<CleanerItem>();
-        var edgePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Edge\User Data");
+        var edgePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Edge", "User Data");
 
         if (!Directory.Exists(edgePath)) return items;
 
         if (options.ScanBrowserCache)
         {
-            var cacheFolders = new[] { "Default\\Cache", "Default\\Code Cache" };
+            var cacheFolders = new[] { Path.Combine("Default", "Cache"), Path.Combine("Default", "Code Cache") };
             foreach (var cache in cacheFolders)
             {
                 var fullPath = Path.Combine(edgePath, cache);
@@ -585,7 +585,7 @@ public class SystemCleanerService : ISystemCleanerService
     private async Task<List<CleanerItem>> ScanFirefoxAsync(CleanerScanOptions options, CancellationToken ct)
     {
         var items = new List<CleanerItem>();
-        var firefoxPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Mozilla\Firefox\Profiles");
+        var firefoxPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mozilla", "Firefox", "Profiles");
 
         if (!Directory.Exists(firefoxPath)) return items;
 
@@ -623,8 +623,8 @@ public class SystemCleanerService : ISystemCleanerService
         var items = new List<CleanerItem>();
         var officePaths = new[]
         {
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Office\Recent"),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Office\16.0\OfficeFileCache")
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Office", "Recent"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Office", "16.0", "OfficeFileCache")
         };
 
         foreach (var path in officePaths.Where(Directory.Exists))
