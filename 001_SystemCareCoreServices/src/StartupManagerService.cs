@@ -374,9 +374,10 @@ namespace SystemCare.Core.Services
                     };
                     // ArgumentList passes the task path as one argument, so spaces in the path
                     // need no manual quoting.
-                    psi.ArgumentList.Add(args);
+                    psi.ArgumentList.Add("/change");
                     psi.ArgumentList.Add("/tn");
                     psi.ArgumentList.Add(taskPath ?? string.Empty);
+                    psi.ArgumentList.Add(args);
 
                     using var process = Process.Start(psi);
                     process?.WaitForExit(10000);
