@@ -119,7 +119,8 @@ public class RegistryScanner
                     ct.ThrowIfCancellationRequested();
                     using var subKey = key.OpenSubKey(extension);
                     var progId = subKey?.GetValue(string.Empty)?.ToString();
-                    if (!string.IsNullOrWhiteSpace(progId) && !RegistryHelper.KeyExists(keyPath + "\\" + progId))
+                    // Windows merges the user's and the machine's classes, so the program type may stand in either.
+                    if (!string.IsNullOrWhiteSpace(progId) && !category.KeyPaths.Any(p => RegistryHelper.KeyExists(p + "\\" + progId)))
                         Add(keyPath + "\\" + extension, "(Default)", progId, $"File type {extension} points to missing program type {progId}");
                 }
                 break;
