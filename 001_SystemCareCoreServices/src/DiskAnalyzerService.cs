@@ -205,9 +205,8 @@ public class DiskAnalyzerService : IDiskAnalyzerService
         IProgress<DiskAnalysisProgress>? progress,
         CancellationToken ct)
     {
-        // Cancellation throws out of the whole recursion instead of being swallowed by the
-        // per-item catches, because OperationCanceledException is also caught by the bare catch
-        // blocks below only inside the loops; this check sits outside them.
+        // Cancellation throws out of the whole recursion: the catches below let
+        // OperationCanceledException pass, so AnalyzeAsync reports the analysis as cancelled.
         ct.ThrowIfCancellationRequested();
         
         var node = new FolderNode
@@ -221,9 +220,7 @@ public class DiskAnalyzerService : IDiskAnalyzerService
             // Scan files in this folder
             foreach (var file in Directory.EnumerateFiles(path))
             {
-                // This throw is caught by the bare catch around the file just below, so
-                // cancellation here only skips one file and the scan goes on until the next check
-                // outside that catch.
+                // This check sits outside the per-file catch, so it ends the scan.
                 ct.ThrowIfCancellationRequested();
                 
                 try
@@ -290,8 +287,7 @@ public class DiskAnalyzerService : IDiskAnalyzerService
             // Scan subfolders
             foreach (var subFolder in Directory.EnumerateDirectories(path))
             {
-                // Like the file loop, this throw falls into the bare catch below, so cancelling
-                // skips one subfolder and is raised again at the next folder's entry check.
+                // Like the file loop, this throw ends the scan.
                 ct.ThrowIfCancellationRequested();
                 
                 try
@@ -336,7 +332,7 @@ public class DiskAnalyzerService : IDiskAnalyzerService
                         });
                     }
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                     // Skip inaccessible folders
                 }
@@ -349,7 +345,7 @@ public class DiskAnalyzerService : IDiskAnalyzerService
         {
             // Skip inaccessible folders
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other failure is logged at debug level only and the node keeps what was gathered
             // before it.
