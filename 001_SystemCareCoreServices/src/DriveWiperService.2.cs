@@ -31,7 +31,7 @@ public enum WipeMethod
     /// The pass count grows from Simple through Gutmann, and run time grows with it.
     /// </summary>
     Simple,
-    DoD_Short,
-    DoD_Full,
+    DoD3Pass,
+    DoD7Pass,
     Gutmann
 }

@@ -265,8 +265,8 @@ public class DriveWiperService : IDriveWiperService
         return method switch
         {
             WipeMethod.Simple => 1,
-            WipeMethod.DoD_Short => 3,
-            WipeMethod.DoD_Full => 7,
+            WipeMethod.DoD3Pass => 3,
+            WipeMethod.DoD7Pass => 7,
             WipeMethod.Gutmann => 35,
             _ => 1
         };
@@ -287,7 +287,7 @@ public class DriveWiperService : IDriveWiperService
                 Array.Fill(pattern, (byte)0x00);
                 break;
                 
-            case WipeMethod.DoD_Short:
+            case WipeMethod.DoD3Pass:
                 // DoD 5220.22-M standard: 3 passes
                 switch (pass)
                 {
@@ -303,7 +303,7 @@ public class DriveWiperService : IDriveWiperService
                 }
                 break;
                 
-            case WipeMethod.DoD_Full:
+            case WipeMethod.DoD7Pass:
                 // Extended DoD: 7 passes
                 switch (pass)
                 {

@@ -15,7 +15,7 @@ public class DriveWiperTests
         var folder = TestEnvironment.NewFolder("wipe");
         var files = new[] { TestFiles.Write(folder, "a.doc", 3000, fill: 7), TestFiles.Write(folder, "b.doc", (1 << 20) + 5, fill: 7) };
 
-        var result = await service.SecureDeleteFilesAsync(files, WipeMethod.DoD_Short);
+        var result = await service.SecureDeleteFilesAsync(files, WipeMethod.DoD3Pass);
 
         Assert.True(result.Success);
         Assert.Equal((2, 3000L + (1 << 20) + 5), (result.FilesDeleted, result.BytesWiped));
@@ -38,8 +38,8 @@ public class DriveWiperTests
     // A filesystem of the test's own (a 2 MB tmpfs, mounted as root), so the fill never reaches this machine's disk.
     [Theory]
     [InlineData(WipeMethod.Simple, 1)]
-    [InlineData(WipeMethod.DoD_Short, 3)]
-    [InlineData(WipeMethod.DoD_Full, 7)]
+    [InlineData(WipeMethod.DoD3Pass, 3)]
+    [InlineData(WipeMethod.DoD7Pass, 7)]
     [InlineData(WipeMethod.Gutmann, 35)]
     public async Task Wiping_free_space_fills_a_small_filesystem_once_per_pass_of_the_method(WipeMethod method, int passes)
     {

@@ -41,8 +41,8 @@ public partial class DriveWiperViewModel : ObservableObject
     public ObservableCollection<WipeMethodOption> WipeMethods { get; } = new()
     {
         new WipeMethodOption { Method = WipeMethod.Simple, Name = "Simple (1 pass)", Description = "Fast - Overwrites with zeros once" },
-        new WipeMethodOption { Method = WipeMethod.DoD_Short, Name = "DoD Short (3 passes)", Description = "Medium - US Department of Defense short method" },
-        new WipeMethodOption { Method = WipeMethod.DoD_Full, Name = "DoD Full (7 passes)", Description = "Secure - US Department of Defense full method" },
+        new WipeMethodOption { Method = WipeMethod.DoD3Pass, Name = "DoD Short (3 passes)", Description = "Medium - US Department of Defense short method" },
+        new WipeMethodOption { Method = WipeMethod.DoD7Pass, Name = "DoD Full (7 passes)", Description = "Secure - US Department of Defense full method" },
         new WipeMethodOption { Method = WipeMethod.Gutmann, Name = "Gutmann (35 passes)", Description = "Maximum - Very slow but extremely thorough" }
     };
 
@@ -191,8 +191,8 @@ public partial class DriveWiperViewModel : ObservableObject
     private int GetPassCount(WipeMethod method) => method switch
     {
         WipeMethod.Simple => 1,
-        WipeMethod.DoD_Short => 3,
-        WipeMethod.DoD_Full => 7,
+        WipeMethod.DoD3Pass => 3,
+        WipeMethod.DoD7Pass => 7,
         WipeMethod.Gutmann => 35,
         _ => 1
     };

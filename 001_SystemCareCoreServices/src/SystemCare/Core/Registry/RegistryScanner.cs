@@ -107,7 +107,7 @@ public class RegistryScanner
                 ForEachSubKey(keyPath, key, progress, ct, (subPath, subKey) =>
                 {
                     var location = Environment.ExpandEnvironmentVariables(subKey.GetValue("InstallLocation")?.ToString() ?? string.Empty).Trim('"');
-                    var name = subKey.GetValue("DisplayName")?.ToString() ?? Path.GetFileName(subPath);
+                    var name = subKey.GetValue("DisplayName")?.ToString() ?? KeyName(subPath);
                     if (IsMissing(location))
                         Add(subPath, string.Empty, location, $"{name}: install folder {location} no longer exists");
                 });
@@ -135,7 +135,7 @@ public class RegistryScanner
                         var path = ExtractPath(data);
                         if (IsMissing(path))
                         {
-                            Add(subPath, "(Default)", data, $"COM object {Path.GetFileName(subPath)}: missing server {path}");
+                            Add(subPath, "(Default)", data, $"COM object {KeyName(subPath)}: missing server {path}");
                             break;
                         }
                     }
@@ -162,7 +162,7 @@ public class RegistryScanner
                         imagePath = Path.Combine(windowsFolder, imagePath[12..]);
                     var path = ExtractPath(imagePath);
                     if (IsMissing(path))
-                        Add(subPath, string.Empty, imagePath, $"Service {Path.GetFileName(subPath)}: missing program {path}");
+                        Add(subPath, string.Empty, imagePath, $"Service {KeyName(subPath)}: missing program {path}");
                 });
                 break;
         }
@@ -235,6 +235,8 @@ public class RegistryScanner
 
         return text.Split(',')[0].Trim();
     }
+
+    private static string KeyName(string keyPath) => keyPath[(keyPath.LastIndexOf('\\') + 1)..];
 
     private static bool IsMissing(string path)
     {
