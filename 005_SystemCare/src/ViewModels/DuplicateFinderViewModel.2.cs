@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SystemCare.Core.Abstractions;
-using SystemCare.Core.Models;
 
 namespace SystemCare.ViewModels;
 

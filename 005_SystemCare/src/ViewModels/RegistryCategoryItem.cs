@@ -5,7 +5,7 @@ namespace SystemCare.ViewModels;
 /// </summary>
 public partial class RegistryCategoryItem : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    public Models.RegistryIssueCategory Category { get; set; }
+    public Core.Services.RegistryIssueCategoryType Category { get; set; }
     public string Name { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
 

@@ -179,7 +179,7 @@ public partial class RegistryCleanerViewModel : ObservableObject
             {
                 // Only High severity is left out. Low, medium and any other severity values are
                 // selected for cleaning.
-                issue.IsSelected = issue.Severity != RegistryIssueSeverity.High;
+                issue.IsSelected = issue.Severity != RegistryIssueSeverityLevel.High;
             }
             // Assigning IsSelected does not raise this count, so the total shown would be out of
             // date without this call.
@@ -198,18 +198,18 @@ public partial class RegistryCleanerViewModel : ObservableObject
             cat.IsSelected = level switch
             {
                 ScanLevel.Quick => cat.Category is
-                    RegistryIssueCategory.InvalidFileReference or
-                    RegistryIssueCategory.ObsoleteSoftware or
-                    RegistryIssueCategory.BrokenShortcut,
+                    RegistryIssueCategoryType.InvalidFileReference or
+                    RegistryIssueCategoryType.ObsoleteSoftware or
+                    RegistryIssueCategoryType.BrokenShortcut,
                 ScanLevel.Safe => cat.Category is
-                    RegistryIssueCategory.InvalidFileReference or
-                    RegistryIssueCategory.InvalidFolderReference or
-                    RegistryIssueCategory.ObsoleteSoftware or
-                    RegistryIssueCategory.BrokenShortcut or
-                    RegistryIssueCategory.OrphanedMuiCache,
+                    RegistryIssueCategoryType.InvalidFileReference or
+                    RegistryIssueCategoryType.InvalidFolderReference or
+                    RegistryIssueCategoryType.ObsoleteSoftware or
+                    RegistryIssueCategoryType.BrokenShortcut or
+                    RegistryIssueCategoryType.OrphanedMuiCache,
                 ScanLevel.Moderate => cat.Category is
-                    not RegistryIssueCategory.InvalidComEntry and
-                    not RegistryIssueCategory.InvalidSharedDll,
+                    not RegistryIssueCategoryType.InvalidComEntry and
+                    not RegistryIssueCategoryType.InvalidSharedDll,
                 ScanLevel.Advanced => true,
                 _ => cat.IsSelected
             };
@@ -235,19 +235,19 @@ public partial class RegistryCleanerViewModel : ObservableObject
         {
             var options = new RegistryScanOptions
             {
-                ScanInvalidFileReferences = IsCategorySelected(RegistryIssueCategory.InvalidFileReference),
-                ScanInvalidFolderReferences = IsCategorySelected(RegistryIssueCategory.InvalidFolderReference),
-                ScanObsoleteSoftware = IsCategorySelected(RegistryIssueCategory.ObsoleteSoftware),
-                ScanInvalidComEntries = IsCategorySelected(RegistryIssueCategory.InvalidComEntry),
-                ScanInvalidFileAssociations = IsCategorySelected(RegistryIssueCategory.InvalidFileAssociation),
-                ScanBrokenShortcuts = IsCategorySelected(RegistryIssueCategory.BrokenShortcut),
-                ScanOrphanedMuiCache = IsCategorySelected(RegistryIssueCategory.OrphanedMuiCache),
-                ScanInvalidFonts = IsCategorySelected(RegistryIssueCategory.InvalidFont),
-                ScanInvalidStartupEntries = IsCategorySelected(RegistryIssueCategory.InvalidStartupEntry),
-                ScanObsoleteHelpFiles = IsCategorySelected(RegistryIssueCategory.ObsoleteHelpFile),
-                ScanInvalidInstallers = IsCategorySelected(RegistryIssueCategory.InvalidInstaller),
-                ScanInvalidSharedDlls = IsCategorySelected(RegistryIssueCategory.InvalidSharedDll),
-                ScanInvalidAppPaths = IsCategorySelected(RegistryIssueCategory.InvalidAppPath)
+                ScanInvalidFileReferences = IsCategorySelected(RegistryIssueCategoryType.InvalidFileReference),
+                ScanInvalidFolderReferences = IsCategorySelected(RegistryIssueCategoryType.InvalidFolderReference),
+                ScanObsoleteSoftware = IsCategorySelected(RegistryIssueCategoryType.ObsoleteSoftware),
+                ScanInvalidComEntries = IsCategorySelected(RegistryIssueCategoryType.InvalidComEntry),
+                ScanInvalidFileAssociations = IsCategorySelected(RegistryIssueCategoryType.InvalidFileAssociation),
+                ScanBrokenShortcuts = IsCategorySelected(RegistryIssueCategoryType.BrokenShortcut),
+                ScanOrphanedMuiCache = IsCategorySelected(RegistryIssueCategoryType.OrphanedMuiCache),
+                ScanInvalidFonts = IsCategorySelected(RegistryIssueCategoryType.InvalidFont),
+                ScanInvalidStartupEntries = IsCategorySelected(RegistryIssueCategoryType.InvalidStartupEntry),
+                ScanObsoleteHelpFiles = IsCategorySelected(RegistryIssueCategoryType.ObsoleteHelpFile),
+                ScanInvalidInstallers = IsCategorySelected(RegistryIssueCategoryType.InvalidInstaller),
+                ScanInvalidSharedDlls = IsCategorySelected(RegistryIssueCategoryType.InvalidSharedDll),
+                ScanInvalidAppPaths = IsCategorySelected(RegistryIssueCategoryType.InvalidAppPath)
             };
 
             // Progress<T> captures the synchronization context of the thread that creates it. When
@@ -433,23 +433,8 @@ public partial class RegistryCleanerViewModel : ObservableObject
     /// <summary>
     /// A category missing from Categories counts as not selected, so its scan option is false.
     /// </summary>
-    private bool IsCategorySelected(RegistryIssueCategory category)
+    private bool IsCategorySelected(RegistryIssueCategoryType category)
     {
         return Categories.FirstOrDefault(c => c.Category == category)?.IsSelected ?? false;
     }
-}
-
-/// <summary>
-/// Represents a registry issue category with selection state
-/// </summary>
-public class RegistryCategoryItem
-{
-    /// <summary>
-    /// IsSelected is a plain auto property that raises no change notification, so setting it in
-    /// code does not update bound checkboxes by itself.
-    /// </summary>
-    public RegistryIssueCategory Category { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
-    public bool IsSelected { get; set; }
 }

@@ -250,6 +250,7 @@ public partial class StartupManagerViewModel : ObservableObject
 public partial class StartupItemViewModel : ObservableObject
 {
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusDisplay))]
     private bool _isEnabled;
 
     public string Id { get; set; } = string.Empty;
@@ -290,6 +291,7 @@ public partial class ScheduledTaskViewModel : ObservableObject
     private bool _isEnabled;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StateDisplay))]
     private ScheduledTaskState _state;
 
     public DateTime? NextRunTime { get; set; }

@@ -276,15 +276,15 @@ namespace SystemCare.ViewModels
         {
             return new CleanerScanOptions
             {
-                ScanTempFiles = IsCategoryEnabled(CleanerCategoryType.TempFiles),
+                ScanTempFiles = IsCategoryEnabled(CleanerCategoryType.WindowsTemp),
                 ScanRecycleBin = IsCategoryEnabled(CleanerCategoryType.RecycleBin),
                 ScanWindowsLogs = IsCategoryEnabled(CleanerCategoryType.WindowsLogs),
-                ScanWindowsUpdateCache = IsCategoryEnabled(CleanerCategoryType.WindowsUpdateCache),
+                ScanWindowsUpdateCache = IsCategoryEnabled(CleanerCategoryType.WindowsUpdate),
                 ScanThumbnailCache = IsCategoryEnabled(CleanerCategoryType.ThumbnailCache),
                 ScanMemoryDumps = IsCategoryEnabled(CleanerCategoryType.MemoryDumps),
-                ScanChrome = IsCategoryEnabled(CleanerCategoryType.Chrome),
-                ScanEdge = IsCategoryEnabled(CleanerCategoryType.Edge),
-                ScanFirefox = IsCategoryEnabled(CleanerCategoryType.Firefox),
+                ScanChrome = IsCategoryEnabled(CleanerCategoryType.ChromeCache),
+                ScanEdge = IsCategoryEnabled(CleanerCategoryType.EdgeCache),
+                ScanFirefox = IsCategoryEnabled(CleanerCategoryType.FirefoxCache),
                 ScanOffice = IsCategoryEnabled(CleanerCategoryType.Office),
                 ScanBrowserCache = true, // Always scan browser cache
                 ScanBrowserCookies = IsSubCategoryEnabled("chrome_cookies") || IsSubCategoryEnabled("edge_cookies"),
