@@ -277,11 +277,11 @@ namespace SystemCare.ViewModels
             return new CleanerScanOptions
             {
                 ScanTempFiles = IsCategoryEnabled(CleanerCategoryType.WindowsTemp),
-                ScanRecycleBin = IsCategoryEnabled(CleanerCategoryType.RecycleBin),
-                ScanWindowsLogs = IsCategoryEnabled(CleanerCategoryType.WindowsLogs),
-                ScanWindowsUpdateCache = IsCategoryEnabled(CleanerCategoryType.WindowsUpdate),
-                ScanThumbnailCache = IsCategoryEnabled(CleanerCategoryType.ThumbnailCache),
-                ScanMemoryDumps = IsCategoryEnabled(CleanerCategoryType.MemoryDumps),
+                ScanRecycleBin = IsSubCategoryEnabled("recycle"),
+                ScanWindowsLogs = IsSubCategoryEnabled("logs"),
+                ScanWindowsUpdateCache = IsSubCategoryEnabled("update"),
+                ScanThumbnailCache = IsSubCategoryEnabled("thumbs"),
+                ScanMemoryDumps = IsSubCategoryEnabled("dumps"),
                 ScanChrome = IsCategoryEnabled(CleanerCategoryType.ChromeCache),
                 ScanEdge = IsCategoryEnabled(CleanerCategoryType.EdgeCache),
                 ScanFirefox = IsCategoryEnabled(CleanerCategoryType.FirefoxCache),
