@@ -189,7 +189,7 @@ namespace SystemCare.ViewModels
             var scope = new ManagementScope(@"\\" + Environment.MachineName + "\\root\\CIMV2");
             var query = new SelectQuery("SELECT * FROM Win32_DiskDrive");
    
-            var options = new EnumerationOptions();
+            var options = new System.Management.EnumerationOptions();
             // An infinite timeout means a slow WMI provider blocks this call rather than returning
             // a partial list.
             options.Timeout = ManagementOptions.InfiniteTimeout;

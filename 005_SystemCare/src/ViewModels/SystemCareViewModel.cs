@@ -74,7 +74,7 @@ namespace SystemCare.ViewModels
                 if (drive.Name.Length > 0 && drive.Name[0] == 'C')  //Evitar uma exceção caso algum drive esteja bugado..
                 {
                     alertsVM.reportIntValue((int)(drive.FreeSizePerc), EAlertType.DiskFreeSpacePerc);
-                    alertsVM.reportIntValue((int)(drive.FreeSize), EAlertType.DiskFreeSpace);
+                    alertsVM.reportIntValue((int)(drive.FreeSize / (1024 * 1024)), EAlertType.DiskFreeSpace);
                 }
             }
 

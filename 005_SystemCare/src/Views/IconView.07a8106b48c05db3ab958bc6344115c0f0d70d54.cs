@@ -3,8 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using UserControl = System.Windows.Controls.UserControl;
-using ContextMenu = System.Windows.Forms.ContextMenu;
-using MenuItem = System.Windows.Forms.MenuItem;
+using ContextMenu = System.Windows.Forms.ContextMenuStrip;
+using MenuItem = System.Windows.Forms.ToolStripMenuItem;
 using Application = System.Windows.Application;
 
 namespace SystemCare.Views
@@ -33,12 +33,12 @@ namespace SystemCare.Views
         public void createIconMenuStructure()
         {
             // The alerts submenu must stay the first entry, because AddAlertContextMenu and
-            // ClearAlertContextMenu reach it as MenuItems[0].
-            System.Windows.Forms.MenuItem alertsMenu = new MenuItem("&Alertas");
-            alertsMenu.MenuItems.Add(new MenuItem("Configurar Alertas", new EventHandler(menuOpenAlerts_Click)));
-            contextMenu1.MenuItems.Add(alertsMenu);
-            contextMenu1.MenuItems.Add("Abrir &Sollelor System Care", new EventHandler(menuOpenSystemCare_Click));
-            contextMenu1.MenuItems.Add("S&air", new EventHandler(menuCloseSystemCare_Click));
+            // ClearAlertContextMenu reach it as Items[0].
+            MenuItem alertsMenu = new MenuItem("&Alertas");
+            alertsMenu.DropDownItems.Add("Configurar Alertas", null, new EventHandler(menuOpenAlerts_Click));
+            contextMenu1.Items.Add(alertsMenu);
+            contextMenu1.Items.Add("Abrir &Sollelor System Care", null, new EventHandler(menuOpenSystemCare_Click));
+            contextMenu1.Items.Add("S&air", null, new EventHandler(menuCloseSystemCare_Click));
 
             nIcon.Icon = Resource1.AppIcon;
             nIcon.Visible = true;
@@ -53,7 +53,7 @@ namespace SystemCare.Views
                 SystemCare.Properties.Settings.Default.Save();
             }
 
-            nIcon.ContextMenu = contextMenu1;
+            nIcon.ContextMenuStrip = contextMenu1;
             // Double-clicking the icon does the same as the open menu entry.
             nIcon.DoubleClick += new EventHandler(menuOpenSystemCare_Click);
         }
@@ -82,16 +82,16 @@ namespace SystemCare.Views
 
         private void AddAlertContextMenu(string AlertCaption)
         {
-            System.Windows.Forms.MenuItem AlertsMenuItem = contextMenu1.MenuItems[0];
-            AlertsMenuItem.MenuItems.Add(AlertCaption, new EventHandler(menuOpenAlerts_Click));
+            MenuItem AlertsMenuItem = (MenuItem)contextMenu1.Items[0];
+            AlertsMenuItem.DropDownItems.Add(AlertCaption, null, new EventHandler(menuOpenAlerts_Click));
         }
 
         private void ClearAlertContextMenu()
         {
-            System.Windows.Forms.MenuItem AlertsMenuItem = contextMenu1.MenuItems[0];
-            AlertsMenuItem.MenuItems.Clear();
+            MenuItem AlertsMenuItem = (MenuItem)contextMenu1.Items[0];
+            AlertsMenuItem.DropDownItems.Clear();
             // Clearing also removes the configure entry, so it is added back as the first item.
-            AlertsMenuItem.MenuItems.Add(new MenuItem("Configurar Alertas", new EventHandler(menuOpenAlerts_Click)));
+            AlertsMenuItem.DropDownItems.Add("Configurar Alertas", null, new EventHandler(menuOpenAlerts_Click));
         }
 
         /// <summary>
