@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SystemCare.ViewModels;
 using System.Windows.Threading;
-using SystemCare.CustomElements;
 
 namespace SystemCare.Views
 {
