@@ -544,6 +544,9 @@ public class SystemCleanerService : ISystemCleanerService
             }
         }
 
+        items.AddRange(ScanBrowserDataFiles(options, Path.Combine(chromePath, "Default"), "Chrome",
+            (CleanerCategoryType.ChromeCookies, [Path.Combine("Network", "Cookies"), "Cookies"]), (CleanerCategoryType.ChromeHistory, ["History"])));
+
         return items;
     }
 
@@ -579,6 +582,9 @@ public class SystemCleanerService : ISystemCleanerService
             }
         }
 
+        items.AddRange(ScanBrowserDataFiles(options, Path.Combine(edgePath, "Default"), "Edge",
+            (CleanerCategoryType.EdgeCookies, [Path.Combine("Network", "Cookies"), "Cookies"]), (CleanerCategoryType.EdgeHistory, ["History"])));
+
         return items;
     }
 
@@ -586,6 +592,12 @@ public class SystemCleanerService : ISystemCleanerService
     {
         var items = new List<CleanerItem>();
         var firefoxPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mozilla", "Firefox", "Profiles");
+
+        // Cookies and history live in the roaming profile folders, unlike the cache.
+        var roamingProfilesPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Mozilla", "Firefox", "Profiles");
+        var roamingProfiles = Directory.Exists(roamingProfilesPath) ? Directory.GetDirectories(roamingProfilesPath) : [];
+        items.AddRange(roamingProfiles.SelectMany(profile => ScanBrowserDataFiles(options, profile, $"Firefox ({Path.GetFileName(profile)})",
+            (CleanerCategoryType.FirefoxCookies, ["cookies.sqlite"]), (CleanerCategoryType.FirefoxHistory, ["places.sqlite"]))));
 
         if (!Directory.Exists(firefoxPath)) return items;
 
@@ -646,6 +658,35 @@ public class SystemCleanerService : ISystemCleanerService
         }
 
         return items;
+    }
+
+    /// <summary>
+    /// A browser profile's cookie and history databases, each one file, when the options ask for
+    /// them; the first name that exists is taken.
+    /// </summary>
+    private static IEnumerable<CleanerItem> ScanBrowserDataFiles(CleanerScanOptions options, string profilePath, string browser,
+        (CleanerCategoryType Category, string[] Files) cookies, (CleanerCategoryType Category, string[] Files) history)
+    {
+        var wanted = new List<(CleanerCategoryType Category, string Name, string[] Files)>();
+        if (options.ScanBrowserCookies) wanted.Add((cookies.Category, "Cookies", cookies.Files));
+        if (options.ScanBrowserHistory) wanted.Add((history.Category, "History", history.Files));
+
+        foreach (var (category, name, files) in wanted)
+        {
+            var path = files.Select(f => Path.Combine(profilePath, f)).FirstOrDefault(File.Exists);
+            if (path != null)
+            {
+                yield return new CleanerItem
+                {
+                    Category = category,
+                    Path = path,
+                    Description = $"{browser} {name}",
+                    Size = new FileInfo(path).Length,
+                    FileCount = 1,
+                    ItemType = CleanerItemType.File
+                };
+            }
+        }
     }
 
     #endregion

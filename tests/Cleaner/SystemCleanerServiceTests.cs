@@ -83,6 +83,27 @@ public class SystemCleanerServiceTests
     }
 
     [Fact]
+    public async Task Cookies_and_history_are_found_only_when_asked()
+    {
+        var chrome = Path.Combine(Local, "Google", "Chrome", "User Data", "Default");
+        var firefox = Path.Combine(Roaming, "Mozilla", "Firefox", "Profiles", Guid.NewGuid().ToString("N"));
+        var files = new[]
+        {
+            Put(Path.Combine(chrome, "Network"), "Cookies", 11), Put(chrome, "History", 12),
+            Put(firefox, "cookies.sqlite", 13), Put(firefox, "places.sqlite", 14)
+        };
+        var service = new SystemCleanerService();
+
+        var plain = await service.ScanAsync(new CleanerScanOptions());
+        var asked = await service.ScanAsync(new CleanerScanOptions { ScanBrowserCookies = true, ScanBrowserHistory = true });
+
+        Assert.DoesNotContain(plain.Items, i => files.Contains(i.Path));
+        Assert.All(files, f => Assert.Contains(asked.Items, i => i.Path == f && i.ItemType == CleanerItemType.File && i.Size == new FileInfo(f).Length));
+        Assert.Equal([CleanerCategoryType.ChromeCookies, CleanerCategoryType.ChromeHistory, CleanerCategoryType.FirefoxCookies, CleanerCategoryType.FirefoxHistory],
+            files.Select(f => asked.Items.Single(i => i.Path == f).Category));
+    }
+
+    [Fact]
     public async Task An_item_the_cleaner_cannot_delete_is_counted_and_listed_as_failed()
     {
         var file = Put(TestEnvironment.NewFolder("cleaner"), "junk.tmp", 50);
