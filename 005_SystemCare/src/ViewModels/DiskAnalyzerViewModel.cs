@@ -65,7 +65,8 @@ public partial class DiskAnalyzerViewModel : ObservableObject
 
             if (result.Success)
             {
-                Folders = new ObservableCollection<FolderNode>(result.RootNode.Children.OrderByDescending(f => f.Size));
+                // The service already lists each folder's children largest first.
+                Folders = new ObservableCollection<FolderNode>(result.RootNode.Children);
                 FileTypes = new ObservableCollection<FileTypeGroup>(result.FileTypeGroups);
                 LargestFiles = new ObservableCollection<LargeFile>(result.LargestFiles);
                 StatusMessage = $"{result.TotalFiles} files in {result.TotalFolders} folders, {result.TotalSize:N0} bytes ({result.Duration.TotalSeconds:0.#} s)";
