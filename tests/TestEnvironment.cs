@@ -37,3 +37,30 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(Root, folder)).FullName);
     }
 }
+
+/// <summary>
+/// Hands each report over at once, on the service's own thread (Progress&lt;T&gt; posts it later).
+/// </summary>
+internal sealed class SyncProgress<T>(Action<T> onReport) : IProgress<T>
+{
+    public void Report(T value) => onReport(value);
+}
+
+internal static class TestFiles
+{
+    /// <summary>
+    /// Writes root/relative with <paramref name="size"/> bytes of <paramref name="fill"/>; zeros are
+    /// written as a sparse file, so large sizes cost no disk space.
+    /// </summary>
+    public static string Write(string root, string relative, long size, byte fill = 0)
+    {
+        var path = Path.Combine(root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        if (fill != 0)
+            File.WriteAllBytes(path, Enumerable.Repeat(fill, (int)size).ToArray());
+        else
+            using (var stream = File.Create(path))
+                stream.SetLength(size);
+        return path;
+    }
+}

@@ -10,19 +10,6 @@ public class SystemCleanerServiceTests
     private static readonly string Temp = Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar);
     private static readonly string ChromeCache = Path.Combine(Local, "Google", "Chrome", "User Data", "Default", "Cache");
 
-    private sealed class Recorder<T>(List<T> seen) : IProgress<T>
-    {
-        public void Report(T value) => seen.Add(value);
-    }
-
-    /// <summary>Writes a file of the given size under the folder (made if missing) and returns its path.</summary>
-    private static string Put(string folder, string name, int bytes)
-    {
-        var path = Path.Combine(Directory.CreateDirectory(folder).FullName, name);
-        File.WriteAllBytes(path, new byte[bytes]);
-        return path;
-    }
-
     [Fact]
     public async Task Scan_finds_each_category_in_the_user_folders_and_clean_deletes_what_was_found()
     {
@@ -30,20 +17,20 @@ public class SystemCleanerServiceTests
         var firefoxProfile = Path.Combine(Local, "Mozilla", "Firefox", "Profiles", id);
         var files = new Dictionary<string, string>
         {
-            [Temp] = Put(Temp, $"{id}.tmp", 100),
-            [Path.Combine(Local, "CrashDumps")] = Put(Path.Combine(Local, "CrashDumps"), $"{id}.dmp", 300),
-            [Path.Combine(Local, "Microsoft", "Windows", "Explorer")] = Put(Path.Combine(Local, "Microsoft", "Windows", "Explorer"), $"thumbcache_{id}.db", 400),
-            [ChromeCache] = Put(ChromeCache, id, 500),
-            [Path.Combine(Local, "Microsoft", "Edge", "User Data", "Default", "Code Cache")] = Put(Path.Combine(Local, "Microsoft", "Edge", "User Data", "Default", "Code Cache", "js"), id, 600),
-            [Path.Combine(firefoxProfile, "cache2")] = Put(Path.Combine(firefoxProfile, "cache2", "entries"), id, 700),
-            [Path.Combine(Roaming, "Microsoft", "Office", "Recent")] = Put(Path.Combine(Roaming, "Microsoft", "Office", "Recent"), $"{id}.lnk", 800),
-            [Path.Combine(Local, "Microsoft", "Office", "16.0", "OfficeFileCache")] = Put(Path.Combine(Local, "Microsoft", "Office", "16.0", "OfficeFileCache"), id, 900),
+            [Temp] = TestFiles.Write(Temp, $"{id}.tmp", 100),
+            [Path.Combine(Local, "CrashDumps")] = TestFiles.Write(Path.Combine(Local, "CrashDumps"), $"{id}.dmp", 300),
+            [Path.Combine(Local, "Microsoft", "Windows", "Explorer")] = TestFiles.Write(Path.Combine(Local, "Microsoft", "Windows", "Explorer"), $"thumbcache_{id}.db", 400),
+            [ChromeCache] = TestFiles.Write(ChromeCache, id, 500),
+            [Path.Combine(Local, "Microsoft", "Edge", "User Data", "Default", "Code Cache")] = TestFiles.Write(Path.Combine(Local, "Microsoft", "Edge", "User Data", "Default", "Code Cache", "js"), id, 600),
+            [Path.Combine(firefoxProfile, "cache2")] = TestFiles.Write(Path.Combine(firefoxProfile, "cache2", "entries"), id, 700),
+            [Path.Combine(Roaming, "Microsoft", "Office", "Recent")] = TestFiles.Write(Path.Combine(Roaming, "Microsoft", "Office", "Recent"), $"{id}.lnk", 800),
+            [Path.Combine(Local, "Microsoft", "Office", "16.0", "OfficeFileCache")] = TestFiles.Write(Path.Combine(Local, "Microsoft", "Office", "16.0", "OfficeFileCache"), id, 900),
         };
-        var log = Put(Path.Combine(Local, "CrashDumps"), $"{id}.log", 200);
+        var log = TestFiles.Write(Path.Combine(Local, "CrashDumps"), $"{id}.log", 200);
         var service = new SystemCleanerService();
         var progress = new List<CleanerScanProgress>();
 
-        var scan = await service.ScanAsync(new CleanerScanOptions(), new Recorder<CleanerScanProgress>(progress));
+        var scan = await service.ScanAsync(new CleanerScanOptions(), new SyncProgress<CleanerScanProgress>(progress.Add));
 
         Assert.True(scan.Success, scan.ErrorMessage);
         foreach (var (folder, file) in files)
@@ -71,8 +58,8 @@ public class SystemCleanerServiceTests
     [InlineData(nameof(CleanerScanOptions.ScanBrowserCache), false)]
     public async Task An_option_that_is_off_skips_its_category(string option, bool skipsTemp)
     {
-        Put(Temp, $"{Guid.NewGuid():N}.tmp", 10);
-        Put(ChromeCache, Guid.NewGuid().ToString("N"), 10);
+        TestFiles.Write(Temp, $"{Guid.NewGuid():N}.tmp", 10);
+        TestFiles.Write(ChromeCache, Guid.NewGuid().ToString("N"), 10);
         var options = new CleanerScanOptions();
         typeof(CleanerScanOptions).GetProperty(option)!.SetValue(options, false);
 
@@ -89,8 +76,8 @@ public class SystemCleanerServiceTests
         var firefox = Path.Combine(Roaming, "Mozilla", "Firefox", "Profiles", Guid.NewGuid().ToString("N"));
         var files = new[]
         {
-            Put(Path.Combine(chrome, "Network"), "Cookies", 11), Put(chrome, "History", 12),
-            Put(firefox, "cookies.sqlite", 13), Put(firefox, "places.sqlite", 14)
+            TestFiles.Write(Path.Combine(chrome, "Network"), "Cookies", 11), TestFiles.Write(chrome, "History", 12),
+            TestFiles.Write(firefox, "cookies.sqlite", 13), TestFiles.Write(firefox, "places.sqlite", 14)
         };
         var service = new SystemCleanerService();
 
@@ -106,7 +93,7 @@ public class SystemCleanerServiceTests
     [Fact]
     public async Task An_item_the_cleaner_cannot_delete_is_counted_and_listed_as_failed()
     {
-        var file = Put(TestEnvironment.NewFolder("cleaner"), "junk.tmp", 50);
+        var file = TestFiles.Write(TestEnvironment.NewFolder("cleaner"), "junk.tmp", 50);
         var items = new[]
         {
             new CleanerItem { Path = file, Size = 50, ItemType = CleanerItemType.File },

@@ -1,5 +1,4 @@
 using SystemCare.Core.Services;
-using SystemCare.Tests.Disk;
 using Xunit;
 
 namespace SystemCare.Tests.Duplicates;

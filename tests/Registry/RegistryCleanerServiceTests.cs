@@ -12,11 +12,6 @@ public class RegistryCleanerServiceTests
     private const string Run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
     private const string AppPaths = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths";
 
-    private sealed class Recorder<T>(ConcurrentQueue<T> seen) : IProgress<T>
-    {
-        public void Report(T value) => seen.Enqueue(value);
-    }
-
     private static RegistryCleanerService NewService() => new(new BackupService());
 
     private static List<RegistryCategoryInfo> RegistryCategories() => NewService().GetCategories().ToList();
@@ -39,7 +34,7 @@ public class RegistryCleanerServiceTests
         var service = NewService();
         var progress = new ConcurrentQueue<RegistryScanProgress>();
 
-        var scan = await service.ScanAsync(new RegistryScanOptions(), new Recorder<RegistryScanProgress>(progress));
+        var scan = await service.ScanAsync(new RegistryScanOptions(), new SyncProgress<RegistryScanProgress>(progress.Enqueue));
 
         Assert.True(scan.Success, scan.ErrorMessage);
         var mine = scan.Issues.Where(i => (i.KeyPath + i.ValueName).Contains(id)).ToList();
@@ -71,7 +66,7 @@ public class RegistryCleanerServiceTests
 
         // Services share the startup switch, so both drop out.
         var scan = await NewService().ScanAsync(new RegistryScanOptions { ScanInvalidStartupEntries = false },
-            new Recorder<RegistryScanProgress>(progress));
+            new SyncProgress<RegistryScanProgress>(progress.Enqueue));
 
         Assert.DoesNotContain(scan.Issues, i => i.ValueName == id);
         Assert.Equal(RegistryCategories().Count - 2, scan.TotalKeysScanned);

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using SystemCare.Core.Services;
-using SystemCare.Tests.Disk;
 using Xunit;
 
 namespace SystemCare.Tests.Wiper;
