@@ -68,7 +68,8 @@ public class BackupService : IBackupService
 
                 // Create safe filename from key path
                 var safeName = MakeSafeFileName(keyPath);
-                var backupFile = Path.Combine(backupFolder, $"{safeName}.reg");
+                // The count in front keeps keys whose cut names agree in files of their own.
+                var backupFile = Path.Combine(backupFolder, $"{itemsBackedUp}_{safeName}.reg");
 
                 if (RegistryHelper.ExportKey(keyPath, backupFile))
                 {

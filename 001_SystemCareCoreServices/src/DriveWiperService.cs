@@ -201,8 +201,9 @@ public class DriveWiperService : IDriveWiperService
                     var pattern = GetWipePattern(method, pass);
                     
                     // Opening with Open and writing from offset 0 overwrites the existing bytes in
-                    // place each pass.
-                    using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Write, FileShare.None);
+                    // place each pass; write-through sends them to the disk before the truncate.
+                    using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Write, FileShare.None,
+                        BufferSize, FileOptions.WriteThrough);
                     var remaining = fileSize;
                     
                     while (remaining > 0)

@@ -37,6 +37,25 @@ public class BackupServiceTests
     }
 
     [Fact]
+    public async Task Keys_whose_paths_agree_in_the_first_100_characters_are_each_backed_up_and_restored()
+    {
+        const string uninstall = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
+        var name = uninstall + Guid.NewGuid().ToString("N") + new string('x', 40);
+        var keys = new[] { name + "A", name + "B" };
+        foreach (var key in keys)
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key).SetValue("DisplayName", key[^1..]);
+        var service = new BackupService();
+
+        var backup = await service.CreateRegistryBackupAsync(keys.Select(k => $@"HKLM\{k}"));
+        foreach (var key in keys)
+            RegistryHelper.SafeDeleteKey($@"HKLM\{key}");
+        var restore = await service.RestoreBackupAsync(backup.BackupId!);
+
+        Assert.Equal((2, 2), (backup.ItemsBackedUp, restore.ItemsRestored));
+        Assert.All(keys, key => Assert.Equal(key[^1..], Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key)!.GetValue("DisplayName")));
+    }
+
+    [Fact]
     public async Task An_unreadable_index_reads_as_no_backups_and_the_next_backup_starts_a_new_one()
     {
         var service = new BackupService();

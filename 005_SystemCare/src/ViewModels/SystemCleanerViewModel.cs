@@ -206,6 +206,7 @@ namespace SystemCare.ViewModels
                     Id = i.Id,
                     Category = i.Category,
                     Path = i.Path,
+                    Description = i.Description,
                     Size = i.Size,
                     ItemType = i.ItemType
                 });
