@@ -57,18 +57,14 @@ namespace HardwareInfo
 
         public static string GetTotalCore()
         {
-            string info = String.Empty;
+            int total = 0;
             ManagementClass managClass = new ManagementClass("Win32_Processor");
             foreach (ManagementObject managObj in managClass.GetInstances())
             {
-                // Only the first processor's core count is kept, so on a multi-socket machine the
-                // reported cores cover one socket, not the total.
-                if (info == String.Empty)
-                {
-                    info = managObj.Properties["NumberOfCores"].Value.ToString();
-                }
+                // Adds up the cores of every processor socket.
+                total += Convert.ToInt32(managObj.Properties["NumberOfCores"].Value);
             }
-            return info;
+            return total.ToString();
         }
     }
 }

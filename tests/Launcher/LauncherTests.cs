@@ -51,7 +51,7 @@ public sealed class LauncherTests : IDisposable
 
         var (exitCode, output) = RunLauncher("");
 
-        Assert.Equal(0, exitCode);
+        Assert.Equal(appExitCode == 0 ? 0 : 1, exitCode);
         Assert.True(File.Exists(ran), output);
         Assert.Equal(appExitCode != 0, output.Contains(DirectStartFailed));
     }

@@ -100,9 +100,8 @@ namespace SystemCareLauncher
                     Environment.Exit(101);
                 }
             }
-            // A failed fallback still exits with 0, so callers cannot tell it from success by exit
-            // code.
-            Environment.Exit(0);
+            // A failed fallback exits with 1, so callers can tell it from success by exit code.
+            Environment.Exit(success ? 0 : 1);
         }
 
         private static void logConsoleAndLog(string msg)
