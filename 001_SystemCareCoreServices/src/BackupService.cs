@@ -278,12 +278,11 @@ public class BackupService : IBackupService
                 // For file backups, we need the original paths
                 result.Success = false;
                 result.ErrorMessage = "File restore requires original path information";
+                return result;
             }
 
             // Update backup status
             backup.Status = BackupStatusInfo.Restored;
-            // This step runs for file backups as well, so their index entry is marked Restored
-            // even though no file was restored.
             await UpdateBackupInfoAsync(backup, cancellationToken);
 
             Logger.Information("Restored backup: {Id}, Items: {Count}", backupId, result.ItemsRestored);
@@ -318,7 +317,6 @@ public class BackupService : IBackupService
             // An unreadable or malformed index is reported as no backups, so callers cannot tell
             // it apart from a missing index.
             Logger.Error(ex, "Error reading backup index");
-            // Because of this, a following save writes an index that holds only the new entry.
             return Enumerable.Empty<BackupInfo>();
         }
     }
@@ -366,9 +364,7 @@ public class BackupService : IBackupService
                 return false;
 
             // Check if backup files exist and are accessible
-            var files = Directory.GetFiles(backup.FilePath);
-            // Only the top level is checked, so a file backup holding just folders counts as
-            // invalid.
+            var files = Directory.GetFiles(backup.FilePath, "*", SearchOption.AllDirectories);
             return files.Length > 0;
         }
         catch
@@ -382,14 +378,14 @@ public class BackupService : IBackupService
     {
         // The index is read, extended and rewritten as a whole, so this read-modify-write must
         // finish before another one starts or one of the two additions is lost.
-        var backups = (await GetBackupsAsync(cancellationToken)).ToList();
+        var backups = await ReadBackupIndexAsync(cancellationToken);
         backups.Add(backup);
         await SaveBackupIndexAsync(backups, cancellationToken);
     }
 
     private async Task UpdateBackupInfoAsync(BackupInfo backup, CancellationToken cancellationToken)
     {
-        var backups = (await GetBackupsAsync(cancellationToken)).ToList();
+        var backups = await ReadBackupIndexAsync(cancellationToken);
         var existing = backups.FirstOrDefault(b => b.Id == backup.Id);
         if (existing != null)
         {
@@ -399,6 +395,19 @@ public class BackupService : IBackupService
         }
         backups.Add(backup);
         await SaveBackupIndexAsync(backups, cancellationToken);
+    }
+
+    // Unlike GetBackupsAsync, an index that cannot be read throws here, so the save that follows
+    // does not replace the records of all earlier backups with the new list.
+    private async Task<List<BackupInfo>> ReadBackupIndexAsync(CancellationToken cancellationToken)
+    {
+        var indexPath = Path.Combine(_backupDirectory, BackupIndexFile);
+        if (!File.Exists(indexPath))
+            return new List<BackupInfo>();
+
+        var json = await File.ReadAllTextAsync(indexPath, cancellationToken);
+        var backups = JsonSerializer.Deserialize<List<BackupInfo>>(json) ?? new List<BackupInfo>();
+        return backups.Where(b => Directory.Exists(b.FilePath)).ToList();
     }
 
     private async Task SaveBackupIndexAsync(List<BackupInfo> backups, CancellationToken cancellationToken)
@@ -436,9 +445,9 @@ public class BackupService : IBackupService
             {
                 var dirName = Path.GetFileName(subDir);
                 var destSubDir = Path.Combine(destDir, dirName);
-                // The result of the nested copy is not checked here; a failing subfolder throws
-                // inside its own call and returns false there, and this level goes on.
-                CopyDirectory(subDir, destSubDir);
+                // A subfolder that fails to copy fails the whole tree.
+                if (!CopyDirectory(subDir, destSubDir))
+                    return false;
             }
 
             return true;

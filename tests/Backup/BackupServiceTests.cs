@@ -56,18 +56,41 @@ public class BackupServiceTests
     }
 
     [Fact]
-    public async Task An_unreadable_index_reads_as_no_backups_and_the_next_backup_starts_a_new_one()
+    public async Task An_unreadable_index_reads_as_no_backups_and_the_next_backup_leaves_it_as_it_is()
     {
         var service = new BackupService();
         var file = Path.Combine(TestEnvironment.NewFolder("index"), "a.txt");
         File.WriteAllText(file, "a");
         await service.CreateFileBackupAsync([file]);
-        File.WriteAllText(Path.Combine(service.GetBackupDirectory(), "backup_index.json"), "{ not json");
+        var index = Path.Combine(service.GetBackupDirectory(), "backup_index.json");
+        var json = File.ReadAllText(index);
+        try
+        {
+            // A write cut short leaves the earlier records in a file that no longer parses.
+            File.WriteAllText(index, json[..^2]);
 
-        Assert.Empty(await service.GetBackupsAsync());
+            Assert.Empty(await service.GetBackupsAsync());
 
-        var backup = await service.CreateFileBackupAsync([file]);
-        Assert.Equal(backup.BackupId, Assert.Single(await service.GetBackupsAsync()).Id);
+            Assert.False((await service.CreateFileBackupAsync([file])).Success);
+            Assert.Equal(json[..^2], File.ReadAllText(index));
+        }
+        finally
+        {
+            File.WriteAllText(index, json);
+        }
+    }
+
+    [Fact]
+    public async Task A_folder_whose_subfolder_holds_a_file_that_cannot_be_read_is_not_counted_as_backed_up()
+    {
+        var source = TestEnvironment.NewFolder("inuse");
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(source, "sub")).FullName, "in-use.dat");
+        File.WriteAllText(file, "a");
+        using var inUse = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
+        var backup = await new BackupService().CreateFileBackupAsync([source]);
+
+        Assert.Equal((false, 0), (backup.Success, backup.ItemsBackedUp));
     }
 
     [Fact]
