@@ -345,7 +345,8 @@ public class BrowserExtensionService : IBrowserExtensionService
                             Browser = browser,
                             BrowserProfile = profile,
                             IsEnabled = true,
-                            InstallPath = latestVersion,
+                            // The ID folder, so removal takes every version with it.
+                            InstallPath = dir,
                             InstallDate = new DirectoryInfo(dir).CreationTime
                         });
                     }

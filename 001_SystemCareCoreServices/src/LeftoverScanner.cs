@@ -47,7 +47,7 @@ public class LeftoverScanner : ILeftoverScanner
         {
             // Trim only; a null ProgramName throws here and is reported as a failed scan.
             var programName = options.ProgramName.Trim();
-            var searchTerms = GenerateSearchTerms(programName, options.Publisher);
+            var searchTerms = GenerateSearchTerms(programName);
 
             Logger.Information("Scanning for leftovers: {Program}", programName);
 
@@ -58,7 +58,7 @@ public class LeftoverScanner : ILeftoverScanner
                     CurrentLocation = "File System"
                 });
 
-                var fileLeftovers = await ScanFileSystemAsync(searchTerms, options.InstallLocation, cancellationToken);
+                var fileLeftovers = await ScanFileSystemAsync(searchTerms, options.InstallLocation, options.Publisher, cancellationToken);
                 result.Leftovers.AddRange(fileLeftovers);
                 // Only file system leftovers add to TotalSize; registry leftovers carry no size.
                 result.TotalSize += fileLeftovers.Sum(l => l.Size);
@@ -71,7 +71,7 @@ public class LeftoverScanner : ILeftoverScanner
                     CurrentLocation = "Registry"
                 });
 
-                var regLeftovers = await ScanRegistryAsync(searchTerms, cancellationToken);
+                var regLeftovers = await ScanRegistryAsync(searchTerms, options.Publisher, cancellationToken);
                 result.Leftovers.AddRange(regLeftovers);
             }
 
@@ -162,13 +162,17 @@ public class LeftoverScanner : ILeftoverScanner
         }, cancellationToken);
     }
 
-    private List<string> GenerateSearchTerms(string programName, string? publisher)
+    private List<string> GenerateSearchTerms(string programName)
     {
         var terms = new List<string>();
 
-        // Add program name variations
-        terms.Add(programName);
-        terms.Add(programName.ToLowerInvariant());
+        // Add program name variations; an empty name would match every folder and key, so it adds
+        // no term.
+        if (programName.Length > 0)
+        {
+            terms.Add(programName);
+            terms.Add(programName.ToLowerInvariant());
+        }
 
         // Remove common words and keep key terms
         var cleanName = RemoveCommonWords(programName);
@@ -180,10 +184,6 @@ public class LeftoverScanner : ILeftoverScanner
         var abbreviation = programName.Replace(" ", "");
         if (abbreviation != programName)
             terms.Add(abbreviation);
-
-        // Add publisher if available
-        if (!string.IsNullOrWhiteSpace(publisher))
-            terms.Add(publisher);
 
         // Duplicates are removed case-insensitively, so "Foo" and "foo" collapse to one term; the
         // lower-cased variant never survives alongside the original.
@@ -203,6 +203,7 @@ public class LeftoverScanner : ILeftoverScanner
     private Task<List<LeftoverInfo>> ScanFileSystemAsync(
         List<string> searchTerms,
         string? installLocation,
+        string? publisher,
         CancellationToken ct)
     {
         return Task.Run(() =>
@@ -221,8 +222,10 @@ public class LeftoverScanner : ILeftoverScanner
                 });
             }
 
-            // Scan common locations
-            foreach (var basePath in CommonLeftoverPaths)
+            // Scan common locations. A publisher's folder is shared by its programs, so it is not
+            // matched itself; the program's folders inside it are.
+            foreach (var basePath in string.IsNullOrWhiteSpace(publisher) ? CommonLeftoverPaths
+                         : CommonLeftoverPaths.Concat(CommonLeftoverPaths.Select(p => Path.Combine(p, publisher.Trim()))))
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -302,13 +305,16 @@ public class LeftoverScanner : ILeftoverScanner
 
     private Task<List<LeftoverInfo>> ScanRegistryAsync(
         List<string> searchTerms,
+        string? publisher,
         CancellationToken ct)
     {
         return Task.Run(() =>
         {
             var leftovers = new List<LeftoverInfo>();
 
-            foreach (var regPath in CommonRegistryPaths)
+            // As with folders, the program's keys are looked for inside the publisher's key.
+            foreach (var regPath in string.IsNullOrWhiteSpace(publisher) ? CommonRegistryPaths
+                         : CommonRegistryPaths.Concat(CommonRegistryPaths.Select(p => p + "\\" + publisher.Trim())))
             {
                 ct.ThrowIfCancellationRequested();
 

@@ -44,6 +44,20 @@ public class BrowserExtensionServiceTests
     }
 
     [Fact]
+    public async Task Removing_a_chrome_extension_removes_its_id_folder_with_every_version()
+    {
+        var id = InstallChromeExtension("""{ "name": "Tab Saver", "version": "2.1" }""");
+        var idFolder = Path.Combine(ChromeData, "Default", "Extensions", id);
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(idFolder, "0.9_0")).FullName, "manifest.json"), """{ "name": "Tab Saver", "version": "0.9" }""");
+        var extension = Assert.Single(await _service.GetExtensionsAsync(BrowserTypeInfo.Chrome), e => e.Id == id);
+
+        Assert.True((await _service.RemoveExtensionAsync(extension)).Success);
+
+        Assert.False(Directory.Exists(idFolder));
+        Assert.DoesNotContain(await _service.GetExtensionsAsync(BrowserTypeInfo.Chrome), e => e.Id == id);
+    }
+
+    [Fact]
     public async Task Firefox_extensions_come_from_each_profiles_database_without_the_built_in_ones()
     {
         var profile = Guid.NewGuid().ToString("N");

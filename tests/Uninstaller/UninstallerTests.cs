@@ -71,6 +71,48 @@ public class UninstallerTests
         Assert.Equal(expected, File.ReadAllText(recorded).TrimEnd('\n'));
     }
 
+    [Theory]
+    [InlineData("")]
+    [InlineData("   ")]
+    public async Task A_blank_program_name_finds_only_the_install_folder(string programName)
+    {
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Other Program"));
+        User.CreateSubKey(@"SOFTWARE\Other Program");
+
+        var result = await scanner.ScanAsync(new LeftoverScanOptions { ProgramName = programName, InstallLocation = installFolder });
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(installFolder, Assert.Single(result.Leftovers).Path);
+    }
+
+    [Fact]
+    public async Task The_publisher_leads_to_the_programs_own_folder_and_key_but_not_to_the_vendors_or_its_other_programs()
+    {
+        var publisher = $"Vendor{Guid.NewGuid():N}"[..14];
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var own = Directory.CreateDirectory(Path.Combine(localAppData, publisher, name)).FullName;
+        Directory.CreateDirectory(Path.Combine(localAppData, publisher, "Gadget"));
+        Directory.CreateDirectory(Path.Combine(localAppData, publisher + " Gadget"));
+        User.CreateSubKey($@"SOFTWARE\{publisher}\{name}");
+        User.CreateSubKey($@"SOFTWARE\{publisher}\Gadget");
+
+        var result = await scanner.ScanAsync(new LeftoverScanOptions { ProgramName = name, Publisher = publisher });
+
+        Assert.Equal([own, $@"HKEY_CURRENT_USER\SOFTWARE\{publisher}\{name}"], result.Leftovers.Select(l => l.Path).Where(p => p.Contains(publisher)));
+    }
+
+    [Fact]
+    public async Task An_unquoted_uninstaller_path_with_spaces_gets_the_arguments_after_it()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(installFolder, "Un install")).FullName;
+        var recorded = Path.Combine(folder, "args.txt");
+
+        var result = await ProcessHelper.RunUninstallerAsync(Script(folder, "un install.sh", $"echo \"$*\" > '{recorded}'") + " /S /D=x");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("/S /D=x", File.ReadAllText(recorded).TrimEnd('\n'));
+    }
+
     private string Install(string uninstallString)
     {
         var key = User.CreateSubKey($@"{UninstallKey}\{name}");

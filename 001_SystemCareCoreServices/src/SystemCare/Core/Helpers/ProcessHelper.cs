@@ -143,14 +143,16 @@ public static class ProcessHelper
         }
         else
         {
-            // Unquoted path - find the first space that's after the executable
-            var firstSpace = uninstallString.IndexOf(' ');
-            // The first space is accepted as the split only if the text before it names an
-            // existing file.
-            if (firstSpace > 0 && File.Exists(uninstallString.Substring(0, firstSpace)))
+            // Unquoted path - find the first space that's after the executable: each space is
+            // tried in turn, and one is accepted as the split only if the text before it names an
+            // existing file, so a path with spaces such as "C:\Program Files\..." is kept whole.
+            var space = uninstallString.IndexOf(' ');
+            while (space > 0 && !File.Exists(uninstallString.Substring(0, space)))
+                space = uninstallString.IndexOf(' ', space + 1);
+            if (space > 0)
             {
-                fileName = uninstallString.Substring(0, firstSpace);
-                arguments = uninstallString.Substring(firstSpace + 1).Trim();
+                fileName = uninstallString.Substring(0, space);
+                arguments = uninstallString.Substring(space + 1).Trim();
             }
             else if (File.Exists(uninstallString))
             {
