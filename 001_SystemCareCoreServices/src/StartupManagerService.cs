@@ -100,18 +100,22 @@ namespace SystemCare.Core.Services
                         var files = Directory.GetFiles(folderPath);
                         foreach (var file in files)
                         {
-                            var ext = Path.GetExtension(file).ToLowerInvariant();
+                            // A disabled item is the file renamed with a ".disabled" suffix; its Id
+                            // and name keep the enabled file name that SetStartupItemEnabledAsync expects.
+                            var isDisabled = file.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase);
+                            var enabledFile = isDisabled ? file[..^".disabled".Length] : file;
+                            var ext = Path.GetExtension(enabledFile).ToLowerInvariant();
                             if (ext is not (".lnk" or ".exe" or ".bat" or ".cmd")) continue;
 
                             items.Add(new StartupItem
                             {
-                                Id = $"folder:{file}",
-                                Name = Path.GetFileNameWithoutExtension(file),
+                                Id = $"folder:{enabledFile}",
+                                Name = Path.GetFileNameWithoutExtension(enabledFile),
                                 Command = file,
                                 Location = folderPath,
                                 LocationType = location,
                                 Publisher = GetFilePublisher(file),
-                                IsEnabled = true,
+                                IsEnabled = !isDisabled,
                                 Impact = StartupImpact.Medium,
                                 FilePath = file,
                                 FileExists = File.Exists(file),
@@ -124,37 +128,40 @@ namespace SystemCare.Core.Services
                     }
                 }
 
-                // Check disabled items in StartupApproved
-                try
+                // Check disabled items in StartupApproved: each Run key's approval states are read
+                // from the key of the same hive that SetStartupItemEnabledAsync writes for it.
+                foreach (var (path, hive, _) in StartupRegistryPaths)
                 {
-                    using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
-                    using var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run");
-
-                    if (key != null)
+                    try
                     {
-                        foreach (var valueName in key.GetValueNames())
-                        {
-                            var data = key.GetValue(valueName) as byte[];
-                            if (data == null || data.Length < 1) continue;
+                        using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
+                        using var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\"
+                            + (path.Contains("RunOnce", StringComparison.OrdinalIgnoreCase) ? "RunOnce" : path.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase) ? "Run32" : "Run"));
 
-                            // Only a first byte of 0x02 counts as enabled, so 0x03 and any other
-                            // value mark the item disabled.
-                            var isEnabled = data[0] == 0x02; // 0x02 = enabled
-                            // The match is by Name alone, so the first item with that name is
-                            // updated whatever its hive or folder. Only the current user's
-                            // StartupApproved\Run key is read, so approval states under RunOnce or
-                            // the local machine never reach the items.
-                            var item = items.FirstOrDefault(i => i.Name == valueName);
-                            if (item != null)
+                        if (key != null)
+                        {
+                            foreach (var valueName in key.GetValueNames())
                             {
-                                item.IsEnabled = isEnabled;
+                                var data = key.GetValue(valueName) as byte[];
+                                if (data == null || data.Length < 1) continue;
+
+                                // Only a first byte of 0x02 counts as enabled, so 0x03 and any other
+                                // value mark the item disabled.
+                                var isEnabled = data[0] == 0x02; // 0x02 = enabled
+                                // The match is by Id, so only the item of this hive and Run key is
+                                // updated.
+                                var item = items.FirstOrDefault(i => i.Id == $"{hive}:{path}:{valueName}");
+                                if (item != null)
+                                {
+                                    item.IsEnabled = isEnabled;
+                                }
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    Logger.Warning(ex, "Error reading disabled startup items");
+                    catch (Exception ex)
+                    {
+                        Logger.Warning(ex, "Error reading disabled startup items");
+                    }
                 }
             }, cancellationToken);
 
@@ -168,7 +175,7 @@ namespace SystemCare.Core.Services
                 try
                 {
                     // Parse item ID (format: hive:path:valueName)
-                    var parts = itemId.Split(':');
+                    var parts = itemId.Split(':', 3);
                     // Folder Ids are checked separately because a file path such as
                     // "folder:C:\x.lnk" still splits into three or more parts on its colons.
                     if (parts.Length < 3 && !itemId.StartsWith("folder:"))
@@ -199,13 +206,16 @@ namespace SystemCare.Core.Services
                     // Registry startup item
                     var hive = parts[0].Equals("LocalMachine", StringComparison.OrdinalIgnoreCase) ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
                     var keyPath = parts[1];
-                    // The value name is the last part, so a value name that contains ':' is cut to
-                    // its last segment.
+                    // The Id is split into three parts at most, so a value name that contains ':'
+                    // stays whole in the last part.
                     var valueName = parts[^1];
 
                     // Write to StartupApproved
+                    // Items of the 32-bit WOW6432Node Run key keep their state under Run32.
                     var startupApprovedPath = keyPath.Contains("RunOnce", StringComparison.OrdinalIgnoreCase)
                         ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\RunOnce"
+                        : keyPath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase)
+                        ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32"
                         : @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
 
                     using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
@@ -253,15 +263,15 @@ namespace SystemCare.Core.Services
                         return false;
                     }
 
-                    var parts = itemId.Split(':', StringSplitOptions.None);
+                    var parts = itemId.Split(':', 3, StringSplitOptions.None);
                     if (parts.Length < 3) return false;
 
                     // Unlike SetStartupItemEnabledAsync, any prefix other than "CurrentUser" maps
                     // to the local machine here.
                     var hive = parts[0] == "CurrentUser" ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
                     var keyPath = parts[1];
-                    // parts[2] is taken as the value name, so for a value name containing ':' only
-                    // its first segment is used.
+                    // parts[2] is taken as the value name; the Id is split into three parts at most,
+                    // so a value name containing ':' stays whole.
                     var valueName = parts[2];
 
                     using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
@@ -313,23 +323,24 @@ namespace SystemCare.Core.Services
                     if (lines.Length < 2) return;
 
                     var headers = ParseCsvLine(lines[0]);
-                    // The header names are matched exactly, so schtasks output with localized
-                    // headers gives -1 for these indexes.
-                    var nameIndex = Array.IndexOf(headers, "TaskName");
-                    var statusIndex = Array.IndexOf(headers, "Status");
-                    var nextRunIndex = Array.IndexOf(headers, "Next Run Time");
-                    var lastRunIndex = Array.IndexOf(headers, "Last Run Time");
-                    var authorIndex = Array.IndexOf(headers, "Author");
+                    // The header names are matched exactly. Localized schtasks output translates
+                    // them but keeps the columns in the English order, so a header that is not
+                    // found falls back to its English column.
+                    int Column(string header, int englishIndex) => Array.IndexOf(headers, header) is var index and >= 0 ? index : englishIndex;
+                    var nameIndex = Column("TaskName", 1);
+                    var statusIndex = Column("Status", 3);
+                    var nextRunIndex = Column("Next Run Time", 2);
+                    var lastRunIndex = Column("Last Run Time", 5);
+                    var authorIndex = Column("Author", 7);
 
                     // At most 200 tasks are collected. The limit counts tasks that were added, not
                     // skipped rows.
                     for (int i = 1; i < lines.Length && tasks.Count < 200; i++)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
+                        // schtasks repeats the header row before the tasks of each folder.
+                        if (lines[i] == lines[0]) continue;
                         var cols = ParseCsvLine(lines[i]);
-                        // When TaskName is missing, nameIndex is -1 and every row passes this
-                        // check. cols[-1] then throws, the catch logs it, and the tasks already
-                        // collected are returned.
                         if (cols.Length <= nameIndex) continue;
 
                         var name = cols[nameIndex];
@@ -414,12 +425,13 @@ namespace SystemCare.Core.Services
             }
 
             // Handle unquoted path with args
-            var spaceIdx = expanded.IndexOf(' ');
-            // The text before the first space is used only if that file exists. Otherwise the
-            // whole command is returned, so unquoted paths with spaces and arguments come back
-            // unsplit.
-            if (spaceIdx > 0 && File.Exists(expanded[..spaceIdx]))
-                return expanded[..spaceIdx];
+            // The text before each space in turn is used if that file exists, as Windows resolves
+            // an unquoted path with spaces. Otherwise the whole command is returned.
+            for (var spaceIdx = expanded.IndexOf(' '); spaceIdx > 0; spaceIdx = expanded.IndexOf(' ', spaceIdx + 1))
+            {
+                if (File.Exists(expanded[..spaceIdx]))
+                    return expanded[..spaceIdx];
+            }
 
             return expanded;
         }
