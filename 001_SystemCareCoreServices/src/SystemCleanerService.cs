@@ -17,6 +17,14 @@ public class SystemCleanerService : ISystemCleanerService
     
     private const uint SHERB_FLAGS = 0x00000001 | 0x00000002 | 0x00000004; // No confirm, no progress, no sound
 
+    // The files that the Folder items of these categories size, and that cleaning them deletes.
+    private static readonly Dictionary<CleanerCategoryType, string> FolderFilePatterns = new()
+    {
+        [CleanerCategoryType.WindowsLogs] = "*.log;*.txt;*.etl",
+        [CleanerCategoryType.ThumbnailCache] = "thumbcache_*.db",
+        [CleanerCategoryType.MemoryDumps] = "*.dmp"
+    };
+
     public IEnumerable<CleanerCategory> GetCategories()
     {
         return new List<CleanerCategory>
@@ -148,9 +156,8 @@ public class SystemCleanerService : ISystemCleanerService
                 });
 
                 // A cancellation raised inside a category is an OperationCanceledException. The
-                // general catch below logs and swallows it, and the ThrowIfCancellationRequested
-                // at the top of the next pass then ends the scan. If it was the last category, the
-                // scan completes as successful.
+                // general catch below lets it through, so it ends the scan as cancelled, even in
+                // the last category.
                 try
                 {
                     var items = await task(cancellationToken);
@@ -160,7 +167,7 @@ public class SystemCleanerService : ISystemCleanerService
                     totalSize += items.Sum(i => i.Size);
                     totalFiles += items.Sum(i => i.FileCount);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Logger.Warning(ex, "Error scanning {Category}", name);
                 }
@@ -227,7 +234,7 @@ public class SystemCleanerService : ISystemCleanerService
                         success = SystemCare.Core.Helpers.FileSystemHelper.SafeDeleteFile(item.Path);
                         break;
                     case CleanerItemType.Folder:
-                        success = await CleanFolderContentsAsync(item.Path, cancellationToken);
+                        success = await CleanFolderContentsAsync(item.Path, cancellationToken, FolderFilePatterns.GetValueOrDefault(item.Category));
                         break;
                     case CleanerItemType.Special:
                         success = await CleanSpecialItemAsync(item, cancellationToken);
@@ -386,7 +393,7 @@ public class SystemCleanerService : ISystemCleanerService
             ct.ThrowIfCancellationRequested();
             // The pattern string is split on ';' by GetFolderStatsAsync, and each part is searched
             // separately through all subfolders.
-            var (size, count) = await GetFolderStatsAsync(logPath, ct, "*.log;*.txt;*.etl");
+            var (size, count) = await GetFolderStatsAsync(logPath, ct, FolderFilePatterns[CleanerCategoryType.WindowsLogs]);
             if (size > 0)
             {
                 items.Add(new CleanerItem
@@ -438,9 +445,9 @@ public class SystemCleanerService : ISystemCleanerService
 
         if (Directory.Exists(thumbCachePath))
         {
-            // Only thumbcache_*.db files are sized, but the item is a Folder. Cleaning deletes
-            // every file under this path, not just the ones matched here.
-            var (size, count) = await GetFolderStatsAsync(thumbCachePath, ct, "thumbcache_*.db");
+            // Only thumbcache_*.db files are sized, and cleaning the Folder item deletes only
+            // those.
+            var (size, count) = await GetFolderStatsAsync(thumbCachePath, ct, FolderFilePatterns[CleanerCategoryType.ThumbnailCache]);
             if (size > 0)
             {
                 items.Add(new CleanerItem
@@ -489,9 +496,8 @@ public class SystemCleanerService : ISystemCleanerService
             }
             else if (Directory.Exists(path))
             {
-                // Only *.dmp files are sized, but cleaning a Folder item deletes every file below
-                // it.
-                var (size, count) = await GetFolderStatsAsync(path, ct, "*.dmp");
+                // Only *.dmp files are sized, and cleaning the Folder item deletes only those.
+                var (size, count) = await GetFolderStatsAsync(path, ct, FolderFilePatterns[CleanerCategoryType.MemoryDumps]);
                 if (size > 0)
                 {
                     items.Add(new CleanerItem
@@ -697,7 +703,7 @@ public class SystemCleanerService : ISystemCleanerService
     /// Files that cannot be read are skipped and folders that cannot be listed end the count early,
     /// so errors give a lower size rather than an exception. Cancellation is checked per file and
     /// is not swallowed, because ThrowIfCancellationRequested sits outside the inner catch and the
-    /// outer catch only wraps enumeration.
+    /// outer catch lets an OperationCanceledException through.
     /// </summary>
     private Task<(long Size, int Count)> GetFolderStatsAsync(string path, CancellationToken ct, string? pattern = null)
     {
@@ -725,7 +731,7 @@ public class SystemCleanerService : ISystemCleanerService
                     catch { }
                 }
             }
-            catch { }
+            catch (Exception ex) when (ex is not OperationCanceledException) { }
 
             return (size, count);
         }, ct);
@@ -733,10 +739,11 @@ public class SystemCleanerService : ISystemCleanerService
 
     /// <summary>
     /// A missing folder counts as success, since there is nothing to remove. Files are deleted
-    /// first, across the whole tree. Then only direct subfolders that are left empty are removed,
+    /// first, across the whole tree; with a pattern, only the files that match it, as in
+    /// GetFolderStatsAsync. Then only direct subfolders that are left empty are removed,
     /// so a subfolder that still holds an empty nested folder remains.
     /// </summary>
-    private async Task<bool> CleanFolderContentsAsync(string path, CancellationToken ct)
+    private async Task<bool> CleanFolderContentsAsync(string path, CancellationToken ct, string? pattern = null)
     {
         if (!Directory.Exists(path)) return true;
 
@@ -746,7 +753,10 @@ public class SystemCleanerService : ISystemCleanerService
             try
             {
                 // Delete files
-                foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                var files = pattern == null
+                    ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
+                    : pattern.Split(';').SelectMany(p => Directory.EnumerateFiles(path, p, SearchOption.AllDirectories));
+                foreach (var file in files)
                 {
                     ct.ThrowIfCancellationRequested();
                     // A locked or protected file marks the whole item as failed, but deleting the
@@ -826,7 +836,7 @@ public class SystemCleanerService : ISystemCleanerService
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             // The wait is at most 10 seconds. If ipconfig has not exited by then, reading ExitCode
             // throws and the catch returns false. A null process also gives false, because null ==
             // 0 is false.

@@ -52,6 +52,24 @@ public class SystemCleanerServiceTests
         Assert.All(files.Values.Append(log), f => Assert.False(File.Exists(f), f));
     }
 
+    [Fact]
+    public async Task Cleaning_the_logs_and_thumbnail_cache_deletes_only_the_files_that_were_sized()
+    {
+        var id = Guid.NewGuid().ToString("N");
+        var explorer = Path.Combine(Local, "Microsoft", "Windows", "Explorer");
+        var crashDumps = Path.Combine(Local, "CrashDumps");
+        var sized = new[] { TestFiles.Write(explorer, $"thumbcache_{id}.db", 10), TestFiles.Write(crashDumps, $"{id}.log", 20) };
+        var others = new[] { TestFiles.Write(explorer, $"iconcache_{id}.db", 30), TestFiles.Write(crashDumps, $"{id}.ini", 40) };
+        var service = new SystemCleanerService();
+
+        var scan = await service.ScanAsync(new CleanerScanOptions());
+        var clean = await service.CleanAsync(scan.Items.Where(i => i.Category is CleanerCategoryType.ThumbnailCache or CleanerCategoryType.WindowsLogs));
+
+        Assert.True(clean.Success, string.Join(", ", clean.FailedItems));
+        Assert.All(sized, f => Assert.False(File.Exists(f), f));
+        Assert.All(others, f => Assert.True(File.Exists(f), f));
+    }
+
     [Theory]
     [InlineData(nameof(CleanerScanOptions.ScanTempFiles), true)]
     [InlineData(nameof(CleanerScanOptions.ScanChrome), false)]
