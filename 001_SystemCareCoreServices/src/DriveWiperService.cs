@@ -64,8 +64,9 @@ public class DriveWiperService : IDriveWiperService
                     using var fs = new FileStream(tempFilePath, FileMode.Create, FileAccess.Write, 
                         FileShare.None, BufferSize, FileOptions.WriteThrough);
                     
-                    // The loop only ends when a write throws IOException, taken as a full disk;
-                    // cancellation leaves through the token checks.
+                    // The loop only ends when a write throws IOException with less than one write
+                    // of free space left, i.e. a full disk; any other write error fails the wipe,
+                    // and cancellation leaves through the token checks.
                     while (true)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
@@ -89,7 +90,7 @@ public class DriveWiperService : IDriveWiperService
                                 });
                             }
                         }
-                        catch (IOException)
+                        catch (IOException) when (driveInfo.AvailableFreeSpace < BufferSize)
                         {
                             // Disk full - expected behavior
                             break;
@@ -97,10 +98,10 @@ public class DriveWiperService : IDriveWiperService
                     }
                     
                     // If the disk is full this flush can throw IOException too, which the outer
-                    // catch swallows.
+                    // catch swallows; so does creating the fill file on a full disk.
                     await fs.FlushAsync(cancellationToken);
                 }
-                catch (IOException)
+                catch (IOException) when (driveInfo.AvailableFreeSpace < BufferSize)
                 {
                     // Disk full is expected
                 }
@@ -233,12 +234,12 @@ public class DriveWiperService : IDriveWiperService
                 try
                 {
                     File.Move(filePath, newName);
-                    File.Delete(newName);
                 }
                 catch
                 {
-                    File.Delete(filePath);
+                    newName = filePath;
                 }
+                File.Delete(newName);
                 
                 result.FilesDeleted++;
                 result.BytesWiped += fileSize;

@@ -275,7 +275,7 @@ public class DuplicateFinderService : IDuplicateFinderService
                         catch { }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Logger.Warning(ex, "Error scanning path: {Path}", searchPath);
                 }
@@ -292,20 +292,15 @@ public class DuplicateFinderService : IDuplicateFinderService
             await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
             using var md5 = MD5.Create();
 
-            // Files over 10 MB are hashed on their first and last 1 MB only, so two large files
-            // with equal size, head and tail but different middles are grouped as duplicates.
+            // Files over 10 MB are hashed 1 MB at a time from start to end, so two large files
+            // that differ anywhere, even only in the middle, get different hashes.
             if (stream.Length > 10 * 1024 * 1024)
             {
                 var buffer = new byte[1024 * 1024];
-                // The read count is not checked here; a short read would still hash the whole 1 MB
-                // buffer.
-                await stream.ReadAsync(buffer, 0, buffer.Length, ct);
-                md5.TransformBlock(buffer, 0, buffer.Length, null, 0);
-                // The tail read seeks from the end, so for a 12 MB file it covers the final 1 MB
-                // no matter where the first read stopped.
-                stream.Seek(-buffer.Length, SeekOrigin.End);
-                var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
-                md5.TransformFinalBlock(buffer, 0, bytesRead);
+                int bytesRead;
+                while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct)) > 0)
+                    md5.TransformBlock(buffer, 0, bytesRead, null, 0);
+                md5.TransformFinalBlock(buffer, 0, 0);
                 // Convert.ToHexString gives uppercase hex, which is also used as the group key.
                 return Convert.ToHexString(md5.Hash ?? Array.Empty<byte>());
             }
@@ -315,7 +310,7 @@ public class DuplicateFinderService : IDuplicateFinderService
                 return Convert.ToHexString(hash);
             }
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             // Any read or access error yields an empty string, which the caller treats as "no
             // hash".

@@ -47,4 +47,22 @@ public class DuplicateFinderTests
         var group = Assert.Single(scan.DuplicateGroups);
         Assert.Equal(expected, string.Join(" ", group.Files.Select(f => Path.GetRelativePath(root, f.FullPath)).Order()));
     }
+
+    [Fact]
+    public async Task Large_files_that_differ_only_in_the_middle_are_not_duplicates()
+    {
+        var root = TestEnvironment.NewFolder("dup-large");
+        TestFiles.Write(root, "a.bin", 12 << 20);
+        var b = TestFiles.Write(root, "b.bin", 12 << 20);
+        using (var stream = File.OpenWrite(b))
+        {
+            stream.Position = 6 << 20;
+            stream.WriteByte(1);
+        }
+
+        var scan = await new DuplicateFinderService().ScanAsync(new DuplicateScanOptions { SearchPaths = { root } });
+
+        Assert.True(scan.Success);
+        Assert.Empty(scan.DuplicateGroups);
+    }
 }

@@ -66,6 +66,24 @@ public class DriveWiperTests
     }
 
     [Fact]
+    public async Task Wiping_free_space_that_cannot_be_filled_for_want_of_a_file_entry_fails()
+    {
+        var mount = TestEnvironment.NewFolder("wipe-inodes");
+        Run("mount", "-t", "tmpfs", "-o", "size=2m,nr_inodes=1", "tmpfs", mount); // the root folder takes the only entry
+        try
+        {
+            var result = await service.WipeFreeSpaceAsync(new WipeOptions { DrivePath = mount, Method = WipeMethod.Simple });
+
+            Assert.False(result.Success);
+            Assert.Equal(0, result.BytesWiped);
+        }
+        finally
+        {
+            Run("umount", mount);
+        }
+    }
+
+    [Fact]
     public async Task Wiping_free_space_stops_when_cancelled_from_its_progress_and_removes_its_fill_file()
     {
         var folder = TestEnvironment.NewFolder("wipe-cancel");
