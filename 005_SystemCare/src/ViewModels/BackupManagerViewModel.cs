@@ -108,8 +108,6 @@ public partial class BackupManagerViewModel : ObservableObject
 
         try
         {
-            // No catch here: an exception from the service leaves the status at "Restoring
-            // backup..." and propagates to the command after IsLoading is reset.
             var restoreResult = await _backupService.RestoreBackupAsync(SelectedBackup.Id);
 
             if (restoreResult.Success)
@@ -134,6 +132,10 @@ public partial class BackupManagerViewModel : ObservableObject
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Error restoring backup: {ex.Message}";
         }
         finally
         {
@@ -161,6 +163,7 @@ public partial class BackupManagerViewModel : ObservableObject
             return;
         }
 
+        var backup = SelectedBackup;
         IsLoading = true;
         StatusMessage = "Deleting backup...";
 
@@ -171,9 +174,10 @@ public partial class BackupManagerViewModel : ObservableObject
 
             if (success)
             {
-                // Removing in place keeps the other rows and their order without a reload;
-                // SelectedBackup is cleared so later commands don't act on the deleted entry.
-                Backups.Remove(SelectedBackup);
+                // Removing in place keeps the other rows and their order without a reload; the
+                // entry taken before the await is removed even if another row is selected by now,
+                // and SelectedBackup is cleared so later commands don't act on the deleted entry.
+                Backups.Remove(backup);
                 SelectedBackup = null;
                 StatusMessage = "Backup deleted successfully";
             }
@@ -181,6 +185,10 @@ public partial class BackupManagerViewModel : ObservableObject
             {
                 StatusMessage = "Failed to delete backup";
             }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Error deleting backup: {ex.Message}";
         }
         finally
         {

@@ -115,6 +115,9 @@ public partial class BrowserExtensionsViewModel : ObservableObject
         try
         {
             var extensions = await _extensionService.GetExtensionsAsync(browser.Type);
+            // Another browser selected meanwhile has started its own load; this older result must
+            // not replace that browser's list.
+            if (browser != SelectedBrowser) return;
             
             _allExtensions = extensions.Select(e => new BrowserExtension
             {
@@ -154,7 +157,7 @@ public partial class BrowserExtensionsViewModel : ObservableObject
         if (value != null)
         {
             // Fire-and-forget again; selecting another browser while one is loading starts a
-            // second load that can finish in either order.
+            // second load that can finish in either order, and only the selected browser's applies.
             _ = LoadExtensionsCommand.ExecuteAsync(value);
         }
     }

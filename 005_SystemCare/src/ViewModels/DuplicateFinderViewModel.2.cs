@@ -13,11 +13,10 @@ public partial class DuplicateGroupViewModel : ObservableObject
     public string Hash { get; set; } = string.Empty;
     public long FileSize { get; set; }
     public ObservableCollection<DuplicateFileViewModel> Files { get; set; } = new();
-    [ObservableProperty] private long _wastedSpace;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(FormattedWastedSpace))] private long _wastedSpace;
 
     /// <summary>
-    /// Computed on read and never raised as changed, so bindings see the count only when they
-    /// re-read it.
+    /// Computed on read; UpdateWastedSpace raises it after files are removed from the group.
     /// </summary>
     public int FileCount => Files.Count;
 
@@ -27,9 +26,9 @@ public partial class DuplicateGroupViewModel : ObservableObject
     public void UpdateWastedSpace()
     {
         // Every copy past the first counts as waste, e.g. 4 files of 1 MB give 3 MB. An empty
-        // group gives a negative value. FormattedWastedSpace gets no change notice from this
-        // setter.
+        // group gives a negative value.
         WastedSpace = FileSize * (Files.Count - 1);
+        OnPropertyChanged(nameof(FileCount));
     }
 
     private static string FormatSize(long bytes)

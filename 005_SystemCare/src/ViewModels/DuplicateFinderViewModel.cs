@@ -238,15 +238,14 @@ namespace SystemCare.ViewModels
 
                 var cleanResult = await _duplicateFinderService.DeleteDuplicatesAsync(filesToClean);
 
-                if (cleanResult.Success)
+                if (cleanResult.Success || cleanResult.FilesDeleted > 0)
                 {
                     // Remove deleted files from the view
                     foreach (var group in DuplicateGroups.ToList())
                     {
-                        // Re-applies the same filter used to build filesToDelete, so the view
-                        // assumes every selected non-original file was deleted once the service
-                        // reports success.
-                        foreach (var file in group.Files.Where(f => f.IsSelected && !f.IsOriginal).ToList())
+                        // Re-applies the same filter used to build filesToDelete, leaving out the
+                        // files the service reports as failed, so they stay listed and selected.
+                        foreach (var file in group.Files.Where(f => f.IsSelected && !f.IsOriginal && !cleanResult.FailedFiles.Contains(f.FullPath)).ToList())
                         {
                             group.Files.Remove(file);
                         }
@@ -262,7 +261,8 @@ namespace SystemCare.ViewModels
                         }
                     }
 
-                    StatusMessage = $"Deleted {cleanResult.FilesDeleted} files, recovered {FormatSize(cleanResult.SpaceRecovered)}";
+                    StatusMessage = $"Deleted {cleanResult.FilesDeleted} files, recovered {FormatSize(cleanResult.SpaceRecovered)}" +
+                        (cleanResult.FilesFailed > 0 ? $", {cleanResult.FilesFailed} files failed" : "");
                     // Totals are rebuilt from the remaining groups instead of subtracting
                     // SpaceRecovered, so they match what is still shown.
                     WastedSpace = DuplicateGroups.Sum(g => g.WastedSpace);
@@ -276,8 +276,7 @@ namespace SystemCare.ViewModels
                 }
                 else
                 {
-                    // On failure the view keeps all groups and files, including any the service
-                    // did delete.
+                    // When nothing was deleted the view keeps all groups and files.
                     StatusMessage = $"Delete completed with errors: {cleanResult.FilesFailed} files failed";
                 }
             }

@@ -228,6 +228,8 @@ public partial class RegistryCleanerViewModel : ObservableObject
         // the old collection only see the new one through the Issues change notification.
         Issues.Clear();
         HasIssues = false;
+        OnPropertyChanged(nameof(TotalIssuesCount));
+        OnPropertyChanged(nameof(SelectedIssuesCount));
         ScanProgress = 0;
         StatusMessage = "Starting registry scan...";
 

@@ -211,9 +211,9 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Saves settings to file.
+    /// Saves settings to file; a failed write is passed on only when throwOnError is set.
     /// </summary>
-    private void SaveSettingsToFile()
+    private void SaveSettingsToFile(bool throwOnError = false)
     {
         try
         {
@@ -241,7 +241,7 @@ public partial class SettingsViewModel : ObservableObject
             // The whole file is overwritten each time; there is no merge with older content.
             File.WriteAllText(SettingsFilePath, json);
         }
-        catch
+        catch when (!throwOnError)
         {
             // Silent fail.
         }
@@ -255,9 +255,8 @@ public partial class SettingsViewModel : ObservableObject
     {
         try
         {
-            // SaveSettingsToFile catches its own exceptions, so the success message shows even
-            // when the write did not happen.
-            SaveSettingsToFile();
+            // A failed write is passed on here, so the error message shows instead of success.
+            SaveSettingsToFile(throwOnError: true);
             MessageBox.Show(
                 "Settings saved successfully.",
                 "Settings Saved",

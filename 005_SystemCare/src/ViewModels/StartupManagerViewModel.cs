@@ -111,6 +111,9 @@ public partial class StartupManagerViewModel : ObservableObject
     private async Task ToggleStartupItemAsync()
     {
         if (SelectedStartupItem == null) return;
+        // Kept for after the await, when another row may be selected or a reload may have cleared
+        // the selection.
+        var item = SelectedStartupItem;
 
         // The target state is the opposite of the current one. For example, an item shown as
         // enabled is sent false.
@@ -127,15 +130,19 @@ public partial class StartupManagerViewModel : ObservableObject
             {
                 // The local flag changes only after the service reports success, so the list keeps
                 // showing the last state the service confirmed.
-                SelectedStartupItem.IsEnabled = newState;
-                StatusMessage = $"Successfully {action}d {SelectedStartupItem.Name}";
+                item.IsEnabled = newState;
+                StatusMessage = $"Successfully {action}d {item.Name}";
                 OnPropertyChanged(nameof(EnabledStartupCount));
                 OnPropertyChanged(nameof(DisabledStartupCount));
             }
             else
             {
-                StatusMessage = $"Failed to {action} {SelectedStartupItem.Name}";
+                StatusMessage = $"Failed to {action} {item.Name}";
             }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Error: {ex.Message}";
         }
         finally
         {
@@ -157,6 +164,7 @@ public partial class StartupManagerViewModel : ObservableObject
             System.Windows.MessageBoxImage.Warning);
 
         if (result != System.Windows.MessageBoxResult.Yes) return;
+        var item = SelectedStartupItem;
 
         IsLoading = true;
         StatusMessage = $"Deleting {SelectedStartupItem.Name}...";
@@ -166,9 +174,9 @@ public partial class StartupManagerViewModel : ObservableObject
             var success = await _startupService.DeleteStartupItemAsync(SelectedStartupItem.Id);
             if (success)
             {
-                // Remove the item first, because Remove finds it by the selected reference.
-                // Clearing the selection first would pass null.
-                StartupItems.Remove(SelectedStartupItem);
+                // The item taken before the await is removed, as the selection may have moved to
+                // another row or been cleared meanwhile.
+                StartupItems.Remove(item);
                 SelectedStartupItem = null;
                 StatusMessage = "Startup entry deleted";
                 OnPropertyChanged(nameof(EnabledStartupCount));
@@ -189,6 +197,7 @@ public partial class StartupManagerViewModel : ObservableObject
     private async Task ToggleScheduledTaskAsync()
     {
         if (SelectedTask == null) return;
+        var task = SelectedTask;
 
         var newState = !SelectedTask.IsEnabled;
         var action = newState ? "enable" : "disable";
@@ -201,15 +210,15 @@ public partial class StartupManagerViewModel : ObservableObject
             var success = await _startupService.SetScheduledTaskEnabledAsync(SelectedTask.Path, newState);
             if (success)
             {
-                SelectedTask.IsEnabled = newState;
+                task.IsEnabled = newState;
                 // The state is set here instead of reloaded from the service. Enabling always
                 // shows Ready, even if the task was last Running or Queued.
-                SelectedTask.State = newState ? ScheduledTaskState.Ready : ScheduledTaskState.Disabled;
-                StatusMessage = $"Successfully {action}d {SelectedTask.Name}";
+                task.State = newState ? ScheduledTaskState.Ready : ScheduledTaskState.Disabled;
+                StatusMessage = $"Successfully {action}d {task.Name}";
             }
             else
             {
-                StatusMessage = $"Failed to {action} {SelectedTask.Name}";
+                StatusMessage = $"Failed to {action} {task.Name}";
             }
         }
         finally

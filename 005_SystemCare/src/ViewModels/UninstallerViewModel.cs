@@ -279,13 +279,14 @@ public partial class UninstallerViewModel : ObservableObject
 
         try
         {
+            // The name is taken before the await, as the selection may be cleared or changed
+            // while the force uninstall runs.
+            var programName = SelectedProgram.Name;
             var uninstallResult = await _uninstallerService.ForceUninstallProgramAsync(SelectedProgram.Id);
 
             if (uninstallResult.Success)
             {
-                // SelectedProgram is read again after the await. The status text depends on it
-                // still being set at this point.
-                StatusMessage = $"Successfully force uninstalled {SelectedProgram.Name}";
+                StatusMessage = $"Successfully force uninstalled {programName}";
                 await LoadProgramsAsync();
             }
             else
