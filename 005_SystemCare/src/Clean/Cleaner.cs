@@ -15,8 +15,8 @@ namespace SystemCare.Clean
         /// </summary>
         public static void clearIE(string propName) {
             var psi = new ProcessStartInfo();
-            // A hidden cmd.exe is started with empty arguments for every propName, including ones
-            // that match no case.
+            // A hidden cmd.exe is started for every propName, including ones that match no case;
+            // /c makes it run the (empty) command and exit instead of waiting for input.
             psi.WindowStyle = ProcessWindowStyle.Hidden;
             psi.FileName = "cmd.exe";
 
@@ -40,9 +40,11 @@ namespace SystemCare.Clean
                     psi.Arguments = "";
                     break;
             }
+            psi.Arguments = "/c " + psi.Arguments;
             var process = new Process();
             process.StartInfo = psi;
             process.Start();
+            process.Dispose();
         }
 
         public static void clearIECache() {

@@ -106,14 +106,15 @@ namespace SystemCare.ViewModels
 
         public void getSmartData()
         {
-            byte index;
+            int index;
             foreach (HardDrive hd in HardDrives)
             {
                 foreach (string drive in hd.LogDrives)
                 {
                     // Maps the drive letter to a number counted from C, so "C:" gives 0 and "E:"
-                    // gives 2. That number is later sent as the drive number in the SMART command.
-                    index = (byte)(drive.ToUpper()[0] - 'C');
+                    // gives 2; A: and B: give negative numbers and are skipped. The SMART commands
+                    // take the disk's physical number, not this one.
+                    index = drive.ToUpper()[0] - 'C';
                     if (index >= 0)
                     {
                         // The trailing NUL ends the root path, for example "C:\", as a C string
@@ -131,7 +132,7 @@ namespace SystemCare.ViewModels
                             IntPtr handler = getHDHandle((byte)hd.index);
                             if (handler != SmartCom.InvalidHandle)
                             {
-                                SmartInternalData SmartData = ReadSMARTInfo(index, handler);
+                                SmartInternalData SmartData = ReadSMARTInfo((byte)hd.index, handler);
                                 if (IsSmartEnabled(SmartData))
                                 {
                                     HDAttribute smartAttrib = ReadSMARTAttributes(SmartData, hd);
@@ -712,7 +713,7 @@ namespace SystemCare.ViewModels
             SmartInternalData SmartData = null;
             UInt32 cBytesReturned = 0;
             uint BlockSize = 600;
-            Marshal.AllocHGlobal((int)BlockSize);
+            IntPtr ptrBlock = Marshal.AllocHGlobal((int)BlockSize);
 
 
             bool bSucceeded = false;
@@ -732,6 +733,8 @@ namespace SystemCare.ViewModels
                     if ((vip.fCapabilities & CAP_SMART_CMD) != CAP_SMART_CMD)
                     {
                         SmartCom.CloseHandle(hDevice);
+                        Marshal.FreeHGlobal(ptrvip);
+                        Marshal.FreeHGlobal(ptrBlock);
                         return SmartData;
                     }
                     else
@@ -749,6 +752,7 @@ namespace SystemCare.ViewModels
 
                 Marshal.FreeHGlobal(ptrvip);
             }
+            Marshal.FreeHGlobal(ptrBlock);
             return SmartData;
         }
 
@@ -787,6 +791,8 @@ namespace SystemCare.ViewModels
                 ptr, (uint)Marshal.SizeOf(CmdParams),
                 ptrCmdOutputParams, (uint)Marshal.SizeOf(CmdOutputParams),
                 out cBytesReturned, IntPtr.Zero);
+            Marshal.FreeHGlobal(ptr);
+            Marshal.FreeHGlobal(ptrCmdOutputParams);
 
             // On failure the handle is closed here. Callers must not use it again.
             if (!retvalue)
@@ -882,6 +888,7 @@ namespace SystemCare.ViewModels
 
                         ParseThresholdAttrib(SmartReadThresh, retvalue);
                     }
+                    Marshal.FreeHGlobal(ReadThreshPtr);
                 }
             }
 
@@ -911,7 +918,8 @@ namespace SystemCare.ViewModels
                 for (index = 0; index < 30; index++)
                 {
                     pSMARTAttr = &pointer[2 + index * 12];
-                    status = (ushort*)(&pointer[2 + index * 12]);
+                    // The status flags are entry bytes 1 and 2.
+                    status = (ushort*)(pSMARTAttr + 1);
                     pAttributeValue = (uint*)(pSMARTAttr + 5);
                     // Entry bytes 7 to 11 are zeroed, so the uint read at byte 5 holds only raw
                     // bytes 5 and 6. For example, raw bytes 0x2A and 0x01 give 298.
@@ -955,7 +963,7 @@ namespace SystemCare.ViewModels
                                 Info.ValueStr = Info.Value.ToString();
                                 Info.Worst = *(pSMARTAttr + 4);
                                 Info.WorstStr = Info.Worst.ToString();
-                                Info.Status = *(status + 1);
+                                Info.Status = *status;
                                 Info.AttribValue = *pAttributeValue;
                                 // The threshold is reset to 0 here, and ParseThresholdAttrib fills
                                 // it in afterwards. If the threshold read fails, it stays 0 and

@@ -187,7 +187,8 @@ namespace SystemCare.ViewModels
                     catch { }
                 }
             }
-            if (DriveSelectedIndex < 0)
+            // An index past a shortened list (a drive was removed) falls back to the first drive.
+            if (DriveSelectedIndex < 0 || DriveSelectedIndex >= DriveNamesList.Count)
             {
                 if (DriveNamesList.Count > 0) DriveSelectedIndex = 0;
             }
@@ -226,8 +227,8 @@ namespace SystemCare.ViewModels
             }
         }
         /// <summary>
-        /// Returns true when a current drive name is absent from DriveNamesList or a listed name no
-        /// longer exists; comparison is exact and case-sensitive.
+        /// Returns true when a ready drive's name is absent from DriveNamesList or a listed name no
+        /// longer exists or is no longer ready; comparison is exact and case-sensitive.
         /// </summary>
         private Boolean CheckDriveChanges(DriveInfo[] drives)
         {
@@ -236,7 +237,8 @@ namespace SystemCare.ViewModels
             //Check for new drives
             foreach (DriveInfo color in drives)
             {
-                bool found = false;
+                // A drive that is not ready is never listed, so it is not looked for.
+                bool found = !color.IsReady;
                 foreach (String cls in DriveNamesList)
                 {
                     if (color.Name == cls)
@@ -257,7 +259,7 @@ namespace SystemCare.ViewModels
                 bool found = false;
                 foreach (DriveInfo cls in drives)
                 {
-                    if (cls.Name == color)
+                    if (cls.Name == color && cls.IsReady)
                     {
                         found = true;
                     }

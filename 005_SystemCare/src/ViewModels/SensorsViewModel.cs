@@ -70,11 +70,13 @@ namespace SystemCare.ViewModels
                                     // on different hardware overwrite the same row.
                                     if (mem.Name == sensor.Name)
                                     {
-                                        // The cast throws if the library reports no value. Unlike
-                                        // getSensorList, there is no catch here, so that would
-                                        // fail the two-second tick.
-                                        val = (float)sensor.Value;
-                                        mem.Value = val.ToString("0.0") + item.Unit;
+                                        // A sensor that reports no value shows "-" until it has one.
+                                        if (sensor.Value.HasValue)
+                                        {
+                                            val = (float)sensor.Value;
+                                            mem.Value = val.ToString("0.0") + item.Unit;
+                                        }
+                                        else mem.Value = "-";
                                         break;
                                     }
                                 }
@@ -131,24 +133,24 @@ namespace SystemCare.ViewModels
 
                         foreach (var sensor in hardware.Sensors)
                         {
-                            // The float value is cast before the type checks, so a sensor with no
-                            // value aborts the whole loop into the catch.
-                            float val = (float)sensor.Value;
+                            // A sensor with no value yet is still listed, showing "-", so
+                            // updateSensors can fill it in later.
+                            float? val = sensor.Value;
 
                             if (sensor.SensorType == SensorType.Temperature)
                                 cat.Members.Add
-                                    (new Sensor() { Name = sensor.Name, Value = val.ToString("0.0") + cat.Unit });
+                                    (new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0.0") + cat.Unit : "-" });
 
                             if (sensor.SensorType == SensorType.Power)
-                                cat4.Members.Add(new Sensor() { Name = sensor.Name, Value = val.ToString("0.0") + cat4.Unit });
+                                cat4.Members.Add(new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0.0") + cat4.Unit : "-" });
 
                             if (sensor.SensorType == SensorType.Load)
                                 cat2.Members.Add
-                                    (new Sensor() { Name = sensor.Name, Value = val.ToString("0.0") + cat2.Unit });
+                                    (new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0.0") + cat2.Unit : "-" });
 
                             if (sensor.SensorType == SensorType.Clock)
                                 cat3.Members.Add
-                                    (new Sensor() { Name = sensor.Name, Value = val.ToString("0") + cat3.Unit });
+                                    (new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0") + cat3.Unit : "-" });
                         }
                     }
                 }

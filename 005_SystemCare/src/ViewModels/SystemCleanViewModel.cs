@@ -258,7 +258,9 @@ namespace SystemCare.ViewModels
             ProgressBarShow = false;
             PBIndeterminate = false;
 
-            MessageBox_Show(null, "Limpeza finalizada!", "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, MessageBoxOptions.None);
+            // A cleaner or kill that threw ends the worker early; that run is reported as failed.
+            string strResult = e.Error == null ? "Limpeza finalizada!" : "Falha na limpeza: " + e.Error.Message;
+            MessageBox_Show(null, strResult, "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, MessageBoxOptions.None);
         }
 
         private void progBar_DoAnalizeCleanWork(object sender, DoWorkEventArgs e)
@@ -376,11 +378,16 @@ namespace SystemCare.ViewModels
                 // browser open.
                 if (System.Windows.MessageBox.Show(strAviso, "Atenção", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) == MessageBoxResult.No)
                 {
+                    foreach (Process p in procs)
+                    {
+                        p.Dispose();
+                    }
                     return;
                 }
                 foreach (Process p in procs)
                 {
                     p.Kill();
+                    p.Dispose();
                 }
                 // Gives killed processes a second to exit and release their files before deletion
                 // starts.

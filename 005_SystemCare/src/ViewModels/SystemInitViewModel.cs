@@ -104,18 +104,20 @@ namespace SystemCare.ViewModels
         /// </summary>
         public DiagnoseItem getStatus()
         {
-            // Disabled entries kept in the collection are still counted here.
+            // Disabled entries kept in the collection do not start with Windows, so only active
+            // ones are counted.
             DiagnoseItem returnInfo = new DiagnoseItem() { Name = "Inicialização do Sistema", Origin = EDiagOrigin.Initialization };
             getSysInitProgInfo();
+            int activeCount = _initializationData.Count(p => p.IsActive);
 
-            if (_initializationData.Count == 0)
+            if (activeCount == 0)
             {
                 returnInfo.Details = "Não há programas iniciando com o Windows.";
                 returnInfo.Action = "Nenhuma";
             }
             else
             {
-                returnInfo.Details = "Há " + _initializationData.Count + " programas iniciando com o Windows.";
+                returnInfo.Details = "Há " + activeCount + " programas iniciando com o Windows.";
                 returnInfo.Action = "Verificar";
             }
             
@@ -130,8 +132,6 @@ namespace SystemCare.ViewModels
         {
             //Get the initialization programs
             List<Program> firstRegSearch = getUserRegInit();
-            // getUserRegInit and getLocalMachineRegInit return null when nothing is found, so
-            // AddRange here throws if neither the user keys nor the machine keys hold a Run key.
             firstRegSearch.AddRange(getLocalMachineRegInit());
             firstRegSearch.AddRange(getStartMenuInit());
 
@@ -200,7 +200,7 @@ namespace SystemCare.ViewModels
                     }
                 }
 
-                loadDB();
+                loadDBItems = loadDB();
                 //Add db programs missing from the observable collection, remove programs not in the db list
                 foreach (Program program in loadDBItems)
                 {
@@ -267,9 +267,8 @@ namespace SystemCare.ViewModels
                 {
                     using (RegistryKey allusersKey = Registry.Users.OpenSubKey(@"\", false))
                     {
-                        // Returns null, not an empty list, and the caller does not check for it.
                         if (allusersKey == null)
-                            return null;
+                            return new List<Program>();
                         foreach (string user in allusersKey.GetSubKeyNames())
                         {
                             string pathUserKey = user + @"\" + RegistryKey;
@@ -296,7 +295,8 @@ namespace SystemCare.ViewModels
                 }
             }
 
-            return programList;
+            // An empty list, not null, when no Run key holds a value.
+            return programList ?? new List<Program>();
         }
 
         private List<Program> getLocalMachineRegInit()
@@ -330,7 +330,8 @@ namespace SystemCare.ViewModels
                 }
             }
 
-            return programList;
+            // An empty list, not null, when no Run key holds a value.
+            return programList ?? new List<Program>();
         }
 
         #endregion
@@ -570,9 +571,9 @@ namespace SystemCare.ViewModels
                     else
                     {
                         MessageBox.Show("Arquivo " + SelectedProgram.Name + " não foi encontrado na base de dados do System Care. Não é possível ativar o item");
-                        // The row was already saved as active above; this reverts only the
-                        // in-memory state shown to the user.
+                        // The row was already saved as active above, so it is saved back as inactive.
                         SelectedProgram.IsActive = false;
+                        DataProvider.UpdateDbCollection<Program>(dbCollectionName, SelectedProgram);
                     }
                     break;
                 default:

@@ -140,6 +140,7 @@ namespace SystemCare.ViewModels
             //RAM total
             PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
             float freeMemory = ramCounter.NextValue();
+            ramCounter.Dispose();
             totalPhysicalMemory = MyComputer.TotalPhysicalMemory;
             TotalMemoryStr = Utils.getSizeText((long)totalPhysicalMemory);
             // Available MBytes is converted to bytes; for example 16 GiB total with 4096 MB free

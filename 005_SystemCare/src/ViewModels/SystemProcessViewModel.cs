@@ -99,8 +99,8 @@ namespace SystemCare.ViewModels
         #endregion
     }
     /// <summary>
-    /// One row in the process list; CPU raises no change notification, so a changed value shows
-    /// only when the row is redrawn.
+    /// One row in the process list; CPU and Memory raise change notifications, so the timer's
+    /// updates show at once.
     /// </summary>
     public class ProcessView : ViewModelBase
     {
@@ -116,8 +116,21 @@ namespace SystemCare.ViewModels
             set
             {
                 __cpu = value;
+                OnPropertyChanged("CPU");
             }
         }
-        public long Memory { get; set; }
+        private long __memory;
+        public long Memory
+        {
+            get
+            {
+                return __memory;
+            }
+            set
+            {
+                __memory = value;
+                OnPropertyChanged("Memory");
+            }
+        }
     }
 }
