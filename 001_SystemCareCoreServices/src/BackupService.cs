@@ -397,8 +397,9 @@ public class BackupService : IBackupService
         await SaveBackupIndexAsync(backups, cancellationToken);
     }
 
-    // Unlike GetBackupsAsync, an index that cannot be read throws here, so the save that follows
-    // does not replace the records of all earlier backups with the new list.
+    // Unlike GetBackupsAsync, an index that cannot be read throws here, and a malformed one is
+    // moved aside, so the save that follows does not replace the records of all earlier backups
+    // with the new list.
     private async Task<List<BackupInfo>> ReadBackupIndexAsync(CancellationToken cancellationToken)
     {
         var indexPath = Path.Combine(_backupDirectory, BackupIndexFile);
@@ -406,8 +407,16 @@ public class BackupService : IBackupService
             return new List<BackupInfo>();
 
         var json = await File.ReadAllTextAsync(indexPath, cancellationToken);
-        var backups = JsonSerializer.Deserialize<List<BackupInfo>>(json) ?? new List<BackupInfo>();
-        return backups.Where(b => Directory.Exists(b.FilePath)).ToList();
+        try
+        {
+            var backups = JsonSerializer.Deserialize<List<BackupInfo>>(json) ?? new List<BackupInfo>();
+            return backups.Where(b => Directory.Exists(b.FilePath)).ToList();
+        }
+        catch (JsonException)
+        {
+            File.Move(indexPath, $"{indexPath}.{DateTime.Now:yyyyMMdd_HHmmss}.bad");
+            return new List<BackupInfo>();
+        }
     }
 
     private async Task SaveBackupIndexAsync(List<BackupInfo> backups, CancellationToken cancellationToken)

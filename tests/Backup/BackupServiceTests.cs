@@ -56,28 +56,22 @@ public class BackupServiceTests
     }
 
     [Fact]
-    public async Task An_unreadable_index_reads_as_no_backups_and_the_next_backup_leaves_it_as_it_is()
+    public async Task A_malformed_index_reads_as_no_backups_and_is_kept_aside_when_the_next_backup_starts_a_new_one()
     {
         var service = new BackupService();
         var file = Path.Combine(TestEnvironment.NewFolder("index"), "a.txt");
         File.WriteAllText(file, "a");
         await service.CreateFileBackupAsync([file]);
         var index = Path.Combine(service.GetBackupDirectory(), "backup_index.json");
-        var json = File.ReadAllText(index);
-        try
-        {
-            // A write cut short leaves the earlier records in a file that no longer parses.
-            File.WriteAllText(index, json[..^2]);
+        // A write cut short leaves the earlier records in a file that no longer parses.
+        var cut = File.ReadAllText(index)[..^2];
+        File.WriteAllText(index, cut);
 
-            Assert.Empty(await service.GetBackupsAsync());
+        Assert.Empty(await service.GetBackupsAsync());
 
-            Assert.False((await service.CreateFileBackupAsync([file])).Success);
-            Assert.Equal(json[..^2], File.ReadAllText(index));
-        }
-        finally
-        {
-            File.WriteAllText(index, json);
-        }
+        var backup = await service.CreateFileBackupAsync([file]);
+        Assert.Equal(backup.BackupId, Assert.Single(await service.GetBackupsAsync()).Id);
+        Assert.Contains(Directory.GetFiles(service.GetBackupDirectory(), "backup_index.json.*.bad"), kept => File.ReadAllText(kept) == cut);
     }
 
     [Fact]
