@@ -135,8 +135,7 @@ namespace SystemCare.Core.Services
                     try
                     {
                         using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
-                        using var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\"
-                            + (path.Contains("RunOnce", StringComparison.OrdinalIgnoreCase) ? "RunOnce" : path.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase) ? "Run32" : "Run"));
+                        using var key = baseKey.OpenSubKey(StartupApprovedPath(path));
 
                         if (key != null)
                         {
@@ -211,12 +210,7 @@ namespace SystemCare.Core.Services
                     var valueName = parts[^1];
 
                     // Write to StartupApproved
-                    // Items of the 32-bit WOW6432Node Run key keep their state under Run32.
-                    var startupApprovedPath = keyPath.Contains("RunOnce", StringComparison.OrdinalIgnoreCase)
-                        ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\RunOnce"
-                        : keyPath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase)
-                        ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32"
-                        : @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+                    var startupApprovedPath = StartupApprovedPath(keyPath);
 
                     using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
                     // CreateSubKey makes the StartupApproved key when it does not exist yet.
@@ -408,6 +402,15 @@ namespace SystemCare.Core.Services
         // Private Helpers
         // -------------------------
 
+        // The StartupApproved key that holds the enabled state of a Run key's items; items of the
+        // 32-bit WOW6432Node Run key keep their state under Run32.
+        private static string StartupApprovedPath(string keyPath)
+        {
+            return @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\"
+                + (keyPath.Contains("RunOnce", StringComparison.OrdinalIgnoreCase) ? "RunOnce"
+                    : keyPath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase) ? "Run32" : "Run");
+        }
+
         private string ExtractFilePath(string command)
         {
             if (string.IsNullOrWhiteSpace(command)) return string.Empty;
@@ -425,15 +428,10 @@ namespace SystemCare.Core.Services
             }
 
             // Handle unquoted path with args
-            // The text before each space in turn is used if that file exists, as Windows resolves
-            // an unquoted path with spaces. Otherwise the whole command is returned.
-            for (var spaceIdx = expanded.IndexOf(' '); spaceIdx > 0; spaceIdx = expanded.IndexOf(' ', spaceIdx + 1))
-            {
-                if (File.Exists(expanded[..spaceIdx]))
-                    return expanded[..spaceIdx];
-            }
-
-            return expanded;
+            // The path ends at the first space after an existing file; without one the whole
+            // command is returned.
+            var spaceIdx = ProcessHelper.FindUnquotedPathEnd(expanded);
+            return spaceIdx > 0 ? expanded[..spaceIdx] : expanded;
         }
 
         private string GetFilePublisher(string filePath)

@@ -714,12 +714,7 @@ public class SystemCleanerService : ISystemCleanerService
 
             try
             {
-                // With no pattern, every file in the whole tree is counted.
-                var files = pattern == null
-                    ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
-                    : pattern.Split(';').SelectMany(p => Directory.EnumerateFiles(path, p, SearchOption.AllDirectories));
-
-                foreach (var file in files)
+                foreach (var file in EnumerateFiles(path, pattern))
                 {
                     ct.ThrowIfCancellationRequested();
                     try
@@ -738,9 +733,19 @@ public class SystemCleanerService : ISystemCleanerService
     }
 
     /// <summary>
+    /// The files in the whole tree below path; with a pattern, each of its ';'-separated parts is
+    /// searched separately. Sizing and cleaning a folder both take their files from here.
+    /// </summary>
+    private static IEnumerable<string> EnumerateFiles(string path, string? pattern)
+    {
+        return pattern == null
+            ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
+            : pattern.Split(';').SelectMany(p => Directory.EnumerateFiles(path, p, SearchOption.AllDirectories));
+    }
+
+    /// <summary>
     /// A missing folder counts as success, since there is nothing to remove. Files are deleted
-    /// first, across the whole tree; with a pattern, only the files that match it, as in
-    /// GetFolderStatsAsync. Then only direct subfolders that are left empty are removed,
+    /// first, across the whole tree; with a pattern, only the files that match it. Then only direct subfolders that are left empty are removed,
     /// so a subfolder that still holds an empty nested folder remains.
     /// </summary>
     private async Task<bool> CleanFolderContentsAsync(string path, CancellationToken ct, string? pattern = null)
@@ -753,10 +758,7 @@ public class SystemCleanerService : ISystemCleanerService
             try
             {
                 // Delete files
-                var files = pattern == null
-                    ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
-                    : pattern.Split(';').SelectMany(p => Directory.EnumerateFiles(path, p, SearchOption.AllDirectories));
-                foreach (var file in files)
+                foreach (var file in EnumerateFiles(path, pattern))
                 {
                     ct.ThrowIfCancellationRequested();
                     // A locked or protected file marks the whole item as failed, but deleting the

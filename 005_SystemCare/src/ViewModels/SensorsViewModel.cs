@@ -48,7 +48,6 @@ namespace SystemCare.ViewModels
 
         public void updateSensors()
         {
-            float val;
             foreach (var hardware in thisComputer.Hardware)
             {
                 // Polling covers CPU, GPU and mainboard, but the list was built from CPU sensors
@@ -71,12 +70,7 @@ namespace SystemCare.ViewModels
                                     if (mem.Name == sensor.Name)
                                     {
                                         // A sensor that reports no value shows "-" until it has one.
-                                        if (sensor.Value.HasValue)
-                                        {
-                                            val = (float)sensor.Value;
-                                            mem.Value = val.ToString("0.0") + item.Unit;
-                                        }
-                                        else mem.Value = "-";
+                                        mem.Value = FormatValue(sensor.Value, "0.0", item.Unit);
                                         break;
                                     }
                                 }
@@ -85,6 +79,14 @@ namespace SystemCare.ViewModels
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// A sensor's value in the given format with its unit, or "-" while it reports none.
+        /// </summary>
+        private static string FormatValue(float? value, string format, string unit)
+        {
+            return value.HasValue ? value.Value.ToString(format) + unit : "-";
         }
 
         public ObservableCollection<Category> getSensorList()
@@ -135,22 +137,20 @@ namespace SystemCare.ViewModels
                         {
                             // A sensor with no value yet is still listed, showing "-", so
                             // updateSensors can fill it in later.
-                            float? val = sensor.Value;
-
                             if (sensor.SensorType == SensorType.Temperature)
                                 cat.Members.Add
-                                    (new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0.0") + cat.Unit : "-" });
+                                    (new Sensor() { Name = sensor.Name, Value = FormatValue(sensor.Value, "0.0", cat.Unit) });
 
                             if (sensor.SensorType == SensorType.Power)
-                                cat4.Members.Add(new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0.0") + cat4.Unit : "-" });
+                                cat4.Members.Add(new Sensor() { Name = sensor.Name, Value = FormatValue(sensor.Value, "0.0", cat4.Unit) });
 
                             if (sensor.SensorType == SensorType.Load)
                                 cat2.Members.Add
-                                    (new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0.0") + cat2.Unit : "-" });
+                                    (new Sensor() { Name = sensor.Name, Value = FormatValue(sensor.Value, "0.0", cat2.Unit) });
 
                             if (sensor.SensorType == SensorType.Clock)
                                 cat3.Members.Add
-                                    (new Sensor() { Name = sensor.Name, Value = val.HasValue ? val.Value.ToString("0") + cat3.Unit : "-" });
+                                    (new Sensor() { Name = sensor.Name, Value = FormatValue(sensor.Value, "0", cat3.Unit) });
                         }
                     }
                 }

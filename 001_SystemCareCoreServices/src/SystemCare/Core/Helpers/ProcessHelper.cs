@@ -143,12 +143,8 @@ public static class ProcessHelper
         }
         else
         {
-            // Unquoted path - find the first space that's after the executable: each space is
-            // tried in turn, and one is accepted as the split only if the text before it names an
-            // existing file, so a path with spaces such as "C:\Program Files\..." is kept whole.
-            var space = uninstallString.IndexOf(' ');
-            while (space > 0 && !File.Exists(uninstallString.Substring(0, space)))
-                space = uninstallString.IndexOf(' ', space + 1);
+            // Unquoted path - find the first space that's after the executable
+            var space = FindUnquotedPathEnd(uninstallString);
             if (space > 0)
             {
                 fileName = uninstallString.Substring(0, space);
@@ -244,6 +240,19 @@ public static class ProcessHelper
 
         result.Duration = DateTime.Now - startTime;
         return result;
+    }
+
+    /// <summary>
+    /// Where the program path of an unquoted command line ends: the first space whose text before
+    /// it names an existing file, as Windows reads an unquoted path with spaces such as
+    /// "C:\Program Files\..."; 0 or -1 when there is none.
+    /// </summary>
+    public static int FindUnquotedPathEnd(string commandLine)
+    {
+        var space = commandLine.IndexOf(' ');
+        while (space > 0 && !File.Exists(commandLine[..space]))
+            space = commandLine.IndexOf(' ', space + 1);
+        return space;
     }
 
     /// <summary>
