@@ -78,7 +78,7 @@ public class DriveWiperService : IDriveWiperService
                             
                             // Writes are 1 MB each, so this holds on every 100th write, e.g. at
                             // 104,857,600 bytes.
-                            if (bytesWritten % (100 * 1024 * 1024) == 0) // Report every 100MB
+                            if (bytesWritten % (100 * BufferSize) == 0) // Report every 100MB
                             {
                                 progress?.Report(new WipeProgress
                                 {
