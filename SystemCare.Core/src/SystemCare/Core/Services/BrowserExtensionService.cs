@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
-using Environment = System.Environment;
 
 namespace SystemCare.Core.Services;
 

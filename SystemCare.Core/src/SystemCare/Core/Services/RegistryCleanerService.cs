@@ -190,9 +190,9 @@ public class RegistryCleanerService : IRegistryCleanerService
         return result;
     }
 
-    private List<SystemCare.Core.Registry.RegistryScanCategory> GetEnabledCategories(RegistryScanOptions options)
+    private List<RegistryScanCategory> GetEnabledCategories(RegistryScanOptions options)
     {
-        var categories = new List<SystemCare.Core.Registry.RegistryScanCategory>();
+        var categories = new List<RegistryScanCategory>();
 
         foreach (var category in RegistryCategories.AllCategories)
         {
