@@ -77,7 +77,7 @@ public class DuplicateFinderService : IDuplicateFinderService
                 }
                 else if (options.MatchMethod == DuplicateMatchMethod.SizeAndName)
                 {
-                    // Size and name - group by exact filename
+                    // Size and name - group by file name
                     var nameGroups = filesInGroup.GroupBy(f => f.FileName.ToLowerInvariant());
                     // Names are compared case-insensitively, so "A.txt" and "a.TXT" of equal size
                     // form one group.
