@@ -30,7 +30,7 @@ namespace Mathworks.Distcomp.DotnetUtilities
         /// state checks need not wait for a slow disposal.
         /// </summary>
         private readonly object fDisposeFunctionLock = new object();
-        private readonly object fDisposedAcessLock = new object();
+        private readonly object fDisposedAccessLock = new object();
         private bool fIsDisposed; // default is false
         private bool fIsBeingDisposed; // default is false
 
@@ -44,14 +44,14 @@ namespace Mathworks.Distcomp.DotnetUtilities
             {
                 bool isDisposed;
 
-                Monitor.Enter(fDisposedAcessLock);
+                Monitor.Enter(fDisposedAccessLock);
                 try
                 {
                     isDisposed = fIsDisposed;
                 }
                 finally
                 {
-                    Monitor.Exit(fDisposedAcessLock);
+                    Monitor.Exit(fDisposedAccessLock);
                 }
 
                 return isDisposed;
@@ -68,14 +68,14 @@ namespace Mathworks.Distcomp.DotnetUtilities
             {
                 bool isBeingDisposed;
 
-                Monitor.Enter(fDisposedAcessLock);
+                Monitor.Enter(fDisposedAccessLock);
                 try
                 {
                     isBeingDisposed = fIsBeingDisposed;
                 }
                 finally
                 {
-                    Monitor.Exit(fDisposedAcessLock);
+                    Monitor.Exit(fDisposedAccessLock);
                 }
 
                 return isBeingDisposed;
@@ -94,7 +94,7 @@ namespace Mathworks.Distcomp.DotnetUtilities
             // returns without running the hooks again.
             lock (fDisposeFunctionLock) // make sure this function can't be run simultaneously by multiple threads
             {
-                lock (fDisposedAcessLock)
+                lock (fDisposedAccessLock)
                 {
                     // Check to see if Dispose has already been called before doing anything.
                     if (fIsDisposed)
@@ -136,7 +136,7 @@ namespace Mathworks.Distcomp.DotnetUtilities
                 }
                 finally
                 {
-                    lock (fDisposedAcessLock)
+                    lock (fDisposedAccessLock)
                     {
                         // Set even after a failed disposal, so a retry never runs a half-completed
                         // cleanup again.
@@ -152,7 +152,7 @@ namespace Mathworks.Distcomp.DotnetUtilities
         /// </summary>
         protected void throwIfDisposed()
         {
-            lock (fDisposedAcessLock)
+            lock (fDisposedAccessLock)
             {
                 if (fIsDisposed)
                 {
@@ -163,9 +163,7 @@ namespace Mathworks.Distcomp.DotnetUtilities
 
         protected void assertIfDisposed()
         {
-            StackTrace stackTrace = new StackTrace();
-            String protectedFunction = stackTrace.GetFrame(1).GetMethod().Name;
-            lock (fDisposedAcessLock)
+            lock (fDisposedAccessLock)
             {
             }
         }
