@@ -9,7 +9,7 @@ public class HardwareInfoTests
     [Fact]
     public void Program_prints_cpu_cores_and_the_ram_the_machine_reports()
     {
-        // The test project references 003, so HardwareInfo.dll sits beside this test's dll.
+        // The test project references HardwareInfo, so HardwareInfo.dll sits beside this test's dll.
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "HardwareInfo.dll"))
         {
             RedirectStandardOutput = true,
