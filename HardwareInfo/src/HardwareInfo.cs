@@ -39,13 +39,11 @@ namespace HardwareInfo
             ManagementObjectCollection ResultCollection = Searcher.Get();
 
             long capacity = 0;
-            long tempCapacity = 0;
 
             foreach (ManagementObject result in ResultCollection)
             {
                 // Sums every memory module; no modules yields 0GB.
-                tempCapacity = Convert.ToInt64(result["Capacity"]);
-                capacity += tempCapacity;
+                capacity += Convert.ToInt64(result["Capacity"]);
             }
 
             // Capacity is in bytes; dividing by 1024 then 1048576 divides by 2^30 with integer
