@@ -235,13 +235,13 @@ namespace SystemCare.ViewModels
             bool hasChanged = false;
 
             //Check for new drives
-            foreach (DriveInfo color in drives)
+            foreach (DriveInfo drive in drives)
             {
                 // A drive that is not ready is never listed, so it is not looked for.
-                bool found = !color.IsReady;
-                foreach (String cls in DriveNamesList)
+                bool found = !drive.IsReady;
+                foreach (String driveName in DriveNamesList)
                 {
-                    if (color.Name == cls)
+                    if (drive.Name == driveName)
                     {
                         found = true;
                     }
@@ -254,12 +254,12 @@ namespace SystemCare.ViewModels
             }
 
             //Check for removed drives
-            foreach (String color in DriveNamesList)
+            foreach (String driveName in DriveNamesList)
             {
                 bool found = false;
-                foreach (DriveInfo cls in drives)
+                foreach (DriveInfo drive in drives)
                 {
-                    if (cls.Name == color && cls.IsReady)
+                    if (drive.Name == driveName && drive.IsReady)
                     {
                         found = true;
                     }
