@@ -142,7 +142,7 @@ namespace SystemCare.ViewModels
                                         {
                                             if (info.AttribIndex == temp_index)
                                             {
-                                                bool alreadyExist = false;
+                                                bool isNew = false;
                                                 // Looks the temperature line up by its text prefix.
                                                 // A refresh rewrites the line already in the list
                                                 // instead of adding a second one.
@@ -152,7 +152,7 @@ namespace SystemCare.ViewModels
                                                 // disk's attributes below.
                                                 if(attrib == null)
                                                 {
-                                                    alreadyExist = true;
+                                                    isNew = true;
                                                     attrib = new HDAttribute();
                                                 }
                     
@@ -160,7 +160,7 @@ namespace SystemCare.ViewModels
                                                 // taken as degrees Celsius. A raw byte of 41 shows
                                                 // "Temperatura = 41°C".
                                                 attrib.Name = "Temperatura = " + info.raw + "°C";
-                                                if (alreadyExist)
+                                                if (isNew)
                                                 {
                                                     hd.Attributes.Add(attrib);
                                                 }
@@ -262,12 +262,12 @@ namespace SystemCare.ViewModels
             // narrowed to int.
             currentHD.index = (int)(UInt32)objDisk["Index"];
             currentHD.Name = "Disco " + currentHD.index;
-            HDAttribute tempAttrib = new HDAttribute()
+            HDAttribute modelAttrib = new HDAttribute()
             {
                 Name = "Modelo = " + currentHD.Model,
                 type = EHdAttibType.Model
             };
-            currentHD.Attributes.Add(tempAttrib);
+            currentHD.Attributes.Add(modelAttrib);
 
             HDAttribute sizeAttrib = new HDAttribute()
             {
@@ -376,7 +376,7 @@ namespace SystemCare.ViewModels
                         // An index of 0 marks an empty slot in the attribute table.
                         if (info.AttribIndex != 0)
                         {
-                            bool newAttrib = false;
+                            bool found = false;
                             // History is keyed by disk serial number plus attribute index. Disks
                             // that report the same serial share history.
                             foreach (PreviousSmartAttribute attrib in prevSmartAttribList)
@@ -385,7 +385,7 @@ namespace SystemCare.ViewModels
                                 {
                                     if (info.AttribIndex == attrib.Index)
                                     {
-                                        newAttrib = true;
+                                        found = true;
                                         // Alerts are raised against the stored reading before it
                                         // is overwritten below. Swapping these steps would compare
                                         // the new reading with itself, and no drop would ever be
@@ -405,16 +405,16 @@ namespace SystemCare.ViewModels
 
                             // A first sighting is stored without raising an alert message. Only
                             // the verdict below applies to it.
-                            if (!newAttrib)
+                            if (!found)
                             {
-                                PreviousSmartAttribute newAttrib2 = new PreviousSmartAttribute();
-                                newAttrib2.Value = info.Value;
-                                newAttrib2.Index = info.AttribIndex;
-                                newAttrib2.HdSerialNumber = hd.SerialNumber;
-                                newAttrib2.newAttrub = true;
-                                newAttrib2.Worse = info.Worst;
-                                DataProvider.InsertDbCollection<PreviousSmartAttribute>(dbCollectionName, newAttrib2);
-                                prevSmartAttribList.Add(newAttrib2);
+                                PreviousSmartAttribute newAttrib = new PreviousSmartAttribute();
+                                newAttrib.Value = info.Value;
+                                newAttrib.Index = info.AttribIndex;
+                                newAttrib.HdSerialNumber = hd.SerialNumber;
+                                newAttrib.newAttrub = true;
+                                newAttrib.Worse = info.Worst;
+                                DataProvider.InsertDbCollection<PreviousSmartAttribute>(dbCollectionName, newAttrib);
+                                prevSmartAttribList.Add(newAttrib);
 
                             }
                             //Check Thresholds
@@ -427,8 +427,8 @@ namespace SystemCare.ViewModels
 
         private void getPreviousAttribsDB()
         {
-            IEnumerable<PreviousSmartAttribute> tstList = DataProvider.getDbCollectionList<PreviousSmartAttribute>(dbCollectionName);
-            foreach (PreviousSmartAttribute attrib in tstList)
+            IEnumerable<PreviousSmartAttribute> storedAttribs = DataProvider.getDbCollectionList<PreviousSmartAttribute>(dbCollectionName);
+            foreach (PreviousSmartAttribute attrib in storedAttribs)
             {
                 prevSmartAttribList.Add(attrib);
             }
