@@ -371,12 +371,12 @@ namespace SystemCare.ViewModels
                                 }
                                 catch { }
                             }
-                            string fileName = getCompanyName(targetFile);
+                            string companyName = getCompanyName(targetFile);
                             programList.Add(new Program()
                             {
                                 IsActive = true,
                                 Name = fi.Name,
-                                Editor = fileName,
+                                Editor = companyName,
                                 Path = targetFile,
                                 RegistryBaseKey = "SMIL",
                                 RegistryPath = fi.DirectoryName
@@ -403,12 +403,12 @@ namespace SystemCare.ViewModels
                 string exePath = key.GetValue(name).ToString();
                 if (exePath != "")
                 {
-                    string fileName = getCompanyName(exePath);
+                    string companyName = getCompanyName(exePath);
                     prog.Add(new Program()
                     {
                         IsActive = true,
                         Name = name,
-                        Editor = fileName,
+                        Editor = companyName,
                         Path = exePath,
                         RegistryBaseKey = baseKey,
                         RegistryPath = keyPath
