@@ -242,8 +242,7 @@ namespace SystemCare.ViewModels
 
         private IEnumerable<Program> loadDB()
         {
-            IEnumerable<Program> DbResults = DataProvider.getDbCollectionList<Program>(dbCollectionName);
-            return DbResults;
+            return DataProvider.getDbCollectionList<Program>(dbCollectionName);
         }
 
         #endregion
