@@ -226,9 +226,9 @@ public partial class BrowserExtensionsViewModel : ObservableObject
                 InstallPath = extension.InstallPath
             };
 
-            var success = await _extensionService.RemoveExtensionAsync(info);
+            var removeResult = await _extensionService.RemoveExtensionAsync(info);
             
-            if (success.Success)
+            if (removeResult.Success)
             {
                 // Removed from both the full list and the visible list so later filtering does not
                 // bring back a deleted extension.
