@@ -58,8 +58,8 @@ namespace SystemCare.Clean
         }
 
         public static void clearIEHistory() {
-            var cookiesFolder = new System.IO.DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.History));
-            ClearFolder(cookiesFolder);
+            var historyFolder = new System.IO.DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.History));
+            ClearFolder(historyFolder);
         }
         #endregion
 
