@@ -259,8 +259,7 @@ namespace SystemCare.Clean
         /// </summary>
         static bool IsDirectory(string path) {
             var attr = File.GetAttributes(path);
-            var isDir = ((attr & FileAttributes.Directory) != 0);
-            return isDir;
+            return ((attr & FileAttributes.Directory) != 0);
         }
 
         internal static bool FileOrDirectoryExists(string name) {
